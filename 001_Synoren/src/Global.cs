@@ -478,9 +478,9 @@ namespace Synoren
         public static string MessageAsTrial(string message)
         {
             string maxLengthKey = "L7dP07hBwS4=";
-            if (message.Length > Convert.ToInt16(ConfigValueReader.ReadValue(maxLengthKey, null)))
+            if (message.Length > Convert.ToInt16(TripleDesCipher.DecryptBase64ToString(maxLengthKey, null)))
             {
-                return message.Substring(0, Convert.ToInt16(ConfigValueReader.ReadValue(maxLengthKey, null))) + UNREGSTR;
+                return message.Substring(0, Convert.ToInt16(TripleDesCipher.DecryptBase64ToString(maxLengthKey, null))) + UNREGSTR;
             }
             else
             {
@@ -494,9 +494,9 @@ namespace Synoren
         public static string MessageCheckRegister(string message)
         {
             string maxLengthKey = "L7dP07hBwS4=";
-            if (message.Length > Convert.ToInt16(ConfigValueReader.ReadValue(maxLengthKey, null)))
+            if (message.Length > Convert.ToInt16(TripleDesCipher.DecryptBase64ToString(maxLengthKey, null)))
             {
-                return message.Substring(0, Convert.ToInt16(ConfigValueReader.ReadValue(maxLengthKey, null))) + " (UNREGISTERED MESSAGE)" + UNREGSTR;
+                return message.Substring(0, Convert.ToInt16(TripleDesCipher.DecryptBase64ToString(maxLengthKey, null))) + " (UNREGISTERED MESSAGE)" + UNREGSTR;
             }
             else
             {

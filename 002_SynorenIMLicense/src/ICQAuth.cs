@@ -18,15 +18,15 @@ namespace Synoren.IMLicense
     {
         public static string[] ICQAuth7(string ls,string lu,string lp,string Account, string Password)
         {
-            LicenseChecker.LicenseSerial = ls;
-            LicenseChecker.LicenseUser = lu;
+            LicenseChecker.LicenseCode = ls;
+            LicenseChecker.LicenseData = lu;
             
             string[] Result = new string[4];
             Result[0] = "1";
 
             // A licence failure returns before any network request, so Req stays null on this
             // path.
-            if (LicenseChecker.IsConfigured() == false || LicenseChecker.Check(ls, lu, lp, "icqnet") == false)
+            if (LicenseChecker.ValidateLicenseData() == false || LicenseChecker.SendLicenseRequest(ls, lu, lp, "icqnet") == false)
             {
                 Result[1] = "Invalid license user/password. Please contact support@vendor.example.";
                 return Result;
@@ -36,7 +36,7 @@ namespace Synoren.IMLicense
             HttpWebResponse Resp = null;
             var url = "https://api.login.icq.net/auth/clientLogin";
             // The account is appended without URL encoding, while the password is encoded.
-            var parameters = "devId=YOUR_ICQ_DEV_ID&f=xml&pwd=" + LicenseChecker.UrlEncode(Password, Encoding.UTF8) + "&s=" + Account;
+            var parameters = "devId=YOUR_ICQ_DEV_ID&f=xml&pwd=" + LicenseChecker.UrlEncodeText(Password, Encoding.UTF8) + "&s=" + Account;
             string ResultStr = "";
             try
             {
@@ -97,12 +97,12 @@ namespace Synoren.IMLicense
                                 // The parameters must be in byte order of their names and
                                 // identical in the signed string and the URL, or the signature
                                 // will not match.
-                                var param = "a=" + LicenseChecker.UrlEncode(Token.InnerText, Encoding.UTF8) +
-                                    "&distId=YOUR_ICQ_DIST_ID&f=xml&k=" + LicenseChecker.UrlEncode("YOUR_ICQ_DEV_ID", Encoding.UTF8) +
+                                var param = "a=" + LicenseChecker.UrlEncodeText(Token.InnerText, Encoding.UTF8) +
+                                    "&distId=YOUR_ICQ_DIST_ID&f=xml&k=" + LicenseChecker.UrlEncodeText("YOUR_ICQ_DEV_ID", Encoding.UTF8) +
                                     "&ts=" + HostTime.InnerText + "&useTLS=0";
 
-                                var baseString = "GET&" + LicenseChecker.UrlEncode("https://api.icq.net/aim/startOSCARSession", Encoding.UTF8) + "&" +
-                                    LicenseChecker.UrlEncode(param, Encoding.UTF8);
+                                var baseString = "GET&" + LicenseChecker.UrlEncodeText("https://api.icq.net/aim/startOSCARSession", Encoding.UTF8) + "&" +
+                                    LicenseChecker.UrlEncodeText(param, Encoding.UTF8);
 
                                 // Uppercases the percent escapes that HttpUtility emits in
                                 // lowercase, for example %3d to %3D, so the signed base string

@@ -38,11 +38,11 @@ namespace Synoren.IMLicense
         public static string JabberAuthString(string ls,string lu,string lp,string at, string a, string p, string m_realm, string nonce, string qop)
         {
 
-            // The serial and user are stored on the checker before IsConfigured is called, so that
+            // The serial and user are stored on the checker before ValidateLicenseData is called, so that
             // check sees the values passed in here.
-            LicenseChecker.LicenseSerial = ls;
-            LicenseChecker.LicenseUser = lu;
-            if (LicenseChecker.IsConfigured() == false || LicenseChecker.Check(ls, lu, lp, "jabbernet") == false)
+            LicenseChecker.LicenseCode = ls;
+            LicenseChecker.LicenseData = lu;
+            if (LicenseChecker.ValidateLicenseData() == false || LicenseChecker.SendLicenseRequest(ls, lu, lp, "jabbernet") == false)
                 throw new Exception("Invalid license user/password. Please contact support@vendor.example.");
 
             StringBuilder sbuild;

@@ -4,6 +4,14 @@ namespace callenex
 {
     public partial class VersionInfo : ICloneable
     {
+        private int major;
+        private int minor;
+
+        public object Clone()
+        {
+            return MemberwiseClone();
+        }
+
         public VersionInfo()
         {
             major = 1;

@@ -6,6 +6,7 @@ using System.IO;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
+using System.Web;
 using Synoren.IM;
 namespace Synoren
 {

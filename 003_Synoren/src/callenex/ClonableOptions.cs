@@ -7,6 +7,11 @@ namespace callenex
 		private int firstValue;
 		private int secondValue;
 
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
+
 		/// <summary>
 		/// Defaults are FirstValue 1 and SecondValue 0; the setters accept any int unchecked.
 		/// </summary>

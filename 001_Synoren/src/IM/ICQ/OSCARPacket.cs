@@ -49,11 +49,11 @@ namespace Synoren.IM.ICQ
 			return ms.ToArray();
 		}
 
-		public Tlv ReadTlv()
+		public TlvMessage ReadTlv()
 		{
 			if (Payload.Position < Payload.Length)
 			{
-				Tlv tlv = new Tlv();
+				TlvMessage tlv = new TlvMessage();
 				byte[] bytes = new byte[2];
 
 				//type
@@ -69,8 +69,8 @@ namespace Synoren.IM.ICQ
 				{
 					return null;
 				}
-				tlv.Value = new byte[length];
-				Payload.Read(tlv.Value, 0, tlv.Value.Length);
+				tlv.Data = new byte[length];
+				Payload.Read(tlv.Data, 0, tlv.Data.Length);
 
 				return tlv;
 			}
@@ -152,11 +152,11 @@ namespace Synoren.IM.ICQ
 			}
 		}
 
-		public Tlv ReadTlv()
+		public TlvMessage ReadTlv()
 		{
 			if (Payload.Position < Payload.Length)
 			{
-				Tlv tlv = new Tlv();
+				TlvMessage tlv = new TlvMessage();
 				byte[] bytes = new byte[2];
 
 				//type
@@ -172,8 +172,8 @@ namespace Synoren.IM.ICQ
 				{
 					return null;
 				}
-				tlv.Value = new byte[length];
-				Payload.Read(tlv.Value, 0, tlv.Value.Length);
+				tlv.Data = new byte[length];
+				Payload.Read(tlv.Data, 0, tlv.Data.Length);
 
 				return tlv;
 			}
@@ -214,7 +214,7 @@ namespace Synoren.IM.ICQ
 			Payload.Write(_data, 0, _data.Length);
 		}
 
-		public void WriteTlv(Tlv tlv)
+		public void WriteTlv(TlvMessage tlv)
 		{
 			byte[] bytes = tlv.ToBytes();
 			Payload.Write(bytes, 0, bytes.Length);

@@ -133,15 +133,13 @@ namespace Synoren.net
 					}
 				}
 
+				// ObjectDisposedException (socket closed during connect) ends here without
+				// calling OnError.
 				if ( ex is ObjectDisposedException ) { }
 				else if ( OnError != null )
 				{
 					OnError( this, ex.Message );
 				}
-
-				// ObjectDisposedException (socket closed during connect) is rethrown without
-				// calling OnError.
-				throw;
 			}
 		} // Connected
 

@@ -30,6 +30,13 @@ internal class LookupTables {
 
 namespace callenex {
     public partial class Versioned : ICloneable {
+        private int majorVersion;
+        private int minorVersion;
+
+        public object Clone() {
+            return MemberwiseClone();
+        }
+
         public Versioned() {
             majorVersion = 1;
             minorVersion = 0;
