@@ -2,13 +2,14 @@ using System;
 using System.Threading;
 using Synoren.IM;
 using Synoren.IM.Jabber;
+using Synoren.IM.MSN;
 
 namespace Example
 {
     /// <summary>
     /// Logs in to one network, prints the client's events, sends one message once logged in,
     /// waits a few seconds and logs out.
-    /// Usage: Example jabber account password buddy [server [port]]
+    /// Usage: Example jabber|msn account password buddy [server [port]]
     /// </summary>
     static class Program
     {
@@ -16,7 +17,7 @@ namespace Example
         {
             if (args.Length < 4)
             {
-                Console.WriteLine("usage: Example jabber account password buddy [server [port]]");
+                Console.WriteLine("usage: Example jabber|msn account password buddy [server [port]]");
                 return 2;
             }
             string network = args[0], account = args[1], password = args[2], buddy = args[3];
@@ -35,6 +36,18 @@ namespace Example
                     jabber.OnBuddyAddYouRequest += (object s, string who, ref bool accept) => Console.WriteLine("add request from " + who);
                     sendMessage = () => jabber.SendMessage(buddy, "Hello from the example");
                     client = jabber;
+                    break;
+                case "msn":
+                    MSNClient msn = new MSNClient();
+                    msn.OnChatSessionStart += (s, session) => Console.WriteLine("chat with " + session.ChatPartner);
+                    sendMessage = () =>
+                    {
+                        TextMessage message = new TextMessage();
+                        message.Buddy = buddy;
+                        message.Text = "Hello from the example";
+                        msn.SendMessage(message);
+                    };
+                    client = msn;
                     break;
                 default:
                     Console.WriteLine("unknown network: " + network);

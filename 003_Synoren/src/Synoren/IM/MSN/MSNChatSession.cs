@@ -53,7 +53,7 @@ namespace Synoren.IM.MSN
 		private SocketClient buddyConnection;
 		private MSNClient msn;
 		private BuddyValidator mcp = new BuddyValidator();
-		private IPacketReader mmp = new PacketReader();
+		private IPacketReader mmp = new DefaultPacketReader();
 		public MSNChatSession(MSNClient amsn)
 		{
 			this.msn = amsn;
@@ -149,22 +149,18 @@ namespace Synoren.IM.MSN
 			string dataAsString = Encoding.UTF8.GetString(data, 0, dataLength);
 			dataAsString = dataAsString.Trim(new char[]{(char)0x00});
 
-			if (dataAsString.IndexOf("MIME-Version: ") >= 0)
-			{
-				return;
-			}
 			if (dataAsString.IndexOf("Payload: ") >= 0)
 			{
 				return;
 			}
 			using (BinaryReader br = new BinaryReader(new MemoryStream(data, 0, dataLength)))
 			{
-				this.mmp.parse(br);
+				this.mmp.Read(br);
 			}
-			while (this.mmp.gotPayload == true)
+			while (this.mmp.HasPacket == true)
 			{
 				Packet result = new Packet();
-				result.deserialize(this.mmp.getPayload());
+				result.deserialize(this.mmp.ReadPacket());
 				this.processCommand(result);
 			}
 		}
@@ -210,11 +206,11 @@ namespace Synoren.IM.MSN
 				nick = (command.arguments.Count > 1) ? command.arguments[1].ToString() : null;
 			}
 			ap.updateParameters(command);
-			if (!ap.params_spec.ContainsKey("X-MMS-IM-Format"))
+			if (!ap.params_spec.ContainsKey(MSNPHelper.ContentType))
 			{
 				return;
 			}
-			string format = ap.params_spec["X-MMS-IM-Format"].ToString().ToLower(CultureInfo.InvariantCulture);
+			string format = ap.params_spec[MSNPHelper.ContentType].ToString().ToLower(CultureInfo.InvariantCulture);
 			if (format == MSNPHelper.params_NAME)
 			{
 				if (ap.params_spec["TypingUser"] != null)
@@ -227,7 +223,7 @@ namespace Synoren.IM.MSN
 			{
 				return;
 			}
-			if (ap.params_spec["FriendlyName"].ToString().ToLower(CultureInfo.InvariantCulture).IndexOf(MSNPHelper.Noise) >= 0)
+			if (ap.params_spec[MSNPHelper.ContentType].ToString().ToLower(CultureInfo.InvariantCulture).IndexOf(MSNPHelper.Noise) >= 0)
 			{
 				message.updateParameters(ap);
 				if (found == true)

@@ -129,11 +129,11 @@ namespace Synoren.IM.MSN
 
 				string strPayload = Resources.StringTable.GetString("", 1843415975) + strParts[1] + Resources.StringTable.GetString("", 329546425) + strParts[0] + Resources.StringTable.GetString("", 2095521974);
 				string strCommand = Resources.StringTable.GetString("", 1034617035) + transactionId++ + Resources.StringTable.GetString("", 2139049206) + strPayload.Length + Resources.StringTable.GetString("", 1861961312) + strPayload;
-				socket.SendData(strCommand);
+				socket.Send(strCommand);
 
 				strPayload = Resources.StringTable.GetString("", 417347518) + strParts[1] + Resources.StringTable.GetString("", 1182078774) + strParts[0] + Resources.StringTable.GetString("", 1697330382);
 				strCommand = Resources.StringTable.GetString("", 1268031201) + transactionId++ + Resources.StringTable.GetString("", 369309165) + strPayload.Length + Resources.StringTable.GetString("", 215820008) + strPayload;
-				socket.SendData(strCommand);
+				socket.Send(strCommand);
 
 				RaiseOnAddBuddy(this, oAddedBuddy.Email);
 			}

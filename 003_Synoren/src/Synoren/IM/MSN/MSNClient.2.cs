@@ -12,9 +12,9 @@ namespace Synoren.IM.MSN
 {
 	public partial class MSNClient: IMBase
 	{
-        private void DispatchMessage(MsnPacket packet)
+        private void DispatchMessage(MsnCommandMessage packet)
         {
-            switch (packet.x7a274f60ab25f2b9)
+            switch (packet.Command)
             {
                 case "UBX":
                     this.ProcessUbxNotification(packet);
@@ -24,51 +24,51 @@ namespace Synoren.IM.MSN
                     this.HandleThrottleError(packet);
                     return;
 
-                case "QNG":
+                case "MSG":
                     this.ProcessMessageBody(packet);
                     return;
 
-                case "FLN":
+                case "ADL":
                     this.HandleEndpointRequest(packet);
                     return;
 
-                case "NLN":
+                case "FLN":
                     this.HandleBuddyOffline(packet);
                     return;
 
-                case "ILF":
+                case "RNG":
                     this.HandleChatRequest(packet);
                     return;
 
-                case "ILN":
+                case "NLN":
                     this.HandleBuddyPresence(packet);
                     return;
 
-                case "BLP":
+                case "CHL":
                     this.SendChallengeAnswer(packet);
                     return;
 
-                case "MSG":
+                case "CHG":
                     this.HandleOwnStatusChanged(packet);
                     return;
 
-                case "OUT":
+                case "ILN":
                     this.HandleBuddyStatusUpdate(packet);
                     return;
 
-                case "UUN":
+                case "USR":
                     this.HandleAuthenticationReply(packet);
                     return;
 
-                case "XFR":
+                case "VER":
                     this.SendClientVersion(packet);
                     return;
 
-                case "VER":
+                case "CVR":
                     this.SendUserInfo(packet);
                     return;
 
-                case "CVR":
+                case "XFR":
                     this.OpenChatSession(packet);
                     return;
 
@@ -77,14 +77,14 @@ namespace Synoren.IM.MSN
             }
         }
 
-        private void ProcessUbxNotification(MsnPacket packet)
+        private void ProcessUbxNotification(MsnCommandMessage packet)
         {
-            if (packet.xba0bb791ef863f2f == null)
+            if (packet.InnerBody == null)
             {
                 return;
             }
-            string passport = this.GetTextAfterSeparator((string)packet.x958db78efcc2c191[0]);
-            string xmlStr = Encoding.UTF8.GetString(packet.xba0bb791ef863f2f, 0, packet.xba0bb791ef863f2f.Length);
+            string passport = this.GetTextAfterSeparator((string)packet.Parameters[0]);
+            string xmlStr = Encoding.UTF8.GetString(packet.InnerBody, 0, packet.InnerBody.Length);
             if (passport == Account)
             {
                 this.MPOPList.Clear();
@@ -117,13 +117,13 @@ namespace Synoren.IM.MSN
                     XmlNode node7 = node5.SelectSingleNode("State");
                     if (node7 != null)
                     {
-                        item.Status = this.ParseStatusCode(node7.InnerText);
+                        item.Status = ParseStatusCode(node7.InnerText);
                     }
                     this.MPOPList.Add(item.MachineId, item);
                 }
                 this.FireOnMPOP(this, new EventArgs());
             }
-            else if (BuddyList.ContainsKey(passport) && (packet.xba0bb791ef863f2f != null))
+            else if (BuddyList.ContainsKey(passport) && (packet.InnerBody != null))
             {
                 XmlDocument document = new XmlDocument();
                 document.XmlResolver = null;
@@ -145,9 +145,9 @@ namespace Synoren.IM.MSN
             }
         }
 
-        private void HandleThrottleError(MsnPacket packet)
+        private void HandleThrottleError(MsnCommandMessage packet)
         {
-            string sendSoap = System.Text.Encoding.UTF8.GetString(packet.xba0bb791ef863f2f, 0, packet.xba0bb791ef863f2f.Length);
+            string sendSoap = System.Text.Encoding.UTF8.GetString(packet.InnerBody, 0, packet.InnerBody.Length);
             while (sendSoap.IndexOf("SenderThrottleLimitExceeded") >= 0)
             {
                 this.FireOnError(this,
@@ -157,12 +157,12 @@ namespace Synoren.IM.MSN
             }
         }
 
-        private void HandleBuddyPresence(MsnPacket packet)
+        private void HandleBuddyPresence(MsnCommandMessage packet)
         {
-            string passport = this.GetTextAfterSeparator((string)packet.x958db78efcc2c191[1]);
+            string passport = this.GetTextAfterSeparator((string)packet.Parameters[1]);
             if (passport == Account)
             {
-                string nickname = ProtocolUtilities.Utf8ToUnicode((string)packet.x958db78efcc2c191[2]).Replace("]]>", "]]&gt;");
+                string nickname = ProtocolUtilities.Utf8ToUnicode((string)packet.Parameters[2]).Replace("]]>", "]]&gt;");
                 if (nickname != displayName)
                 {
                     displayName = nickname;
@@ -172,41 +172,41 @@ namespace Synoren.IM.MSN
             if (BuddyList.ContainsKey(passport))
             {
                 MSNBuddy buddy = (MSNBuddy)BuddyList[passport];
-                buddy.Nickname = ProtocolUtilities.UrlDecodeText((string)packet.x958db78efcc2c191[2], Encoding.UTF8);
-                buddy.Status = this.ParseStatusCode((string)packet.x958db78efcc2c191[0]);
+                buddy.Nickname = ProtocolUtilities.UrlDecodeText((string)packet.Parameters[2], Encoding.UTF8);
+                buddy.Status = ParseStatusCode((string)packet.Parameters[0]);
                 RaiseOnBuddyStatusChanged(this, buddy.Email);
-                if (packet.x958db78efcc2c191.Count < 6) return;
+                if (packet.Parameters.Count < 6) return;
 
-                long l = Convert.ToInt64(packet.x958db78efcc2c191[4]);
+                long l = Convert.ToInt64(packet.Parameters[4]);
                 if ((l & 0xf0000000L) != 0L)
                 {
-                    buddy.MSNObjectStr = ProtocolUtilities.UrlDecodeText((string)packet.x958db78efcc2c191[5], Encoding.UTF8);
+                    buddy.MSNObjectStr = ProtocolUtilities.UrlDecodeText((string)packet.Parameters[5], Encoding.UTF8);
                 }
             }
         }
 
-        private void HandleBuddyStatusUpdate(MsnPacket packet)
+        private void HandleBuddyStatusUpdate(MsnCommandMessage packet)
         {
-            string passport = this.GetTextAfterSeparator((string)packet.x958db78efcc2c191[1]);
+            string passport = this.GetTextAfterSeparator((string)packet.Parameters[2]);
             if (BuddyList.ContainsKey(passport))
             {
                 MSNBuddy buddy = (MSNBuddy)BuddyList[passport];
-                buddy.Nickname = ProtocolUtilities.UrlDecodeText((string)packet.x958db78efcc2c191[3], Encoding.UTF8);
-                buddy.Status = this.ParseStatusCode((string)packet.x958db78efcc2c191[1]);
+                buddy.Nickname = ProtocolUtilities.UrlDecodeText((string)packet.Parameters[3], Encoding.UTF8);
+                buddy.Status = ParseStatusCode((string)packet.Parameters[1]);
                 RaiseOnBuddyStatusChanged(this, buddy.Email);
-                if (packet.x958db78efcc2c191.Count < 7) return;
+                if (packet.Parameters.Count < 7) return;
 
-                long l = Convert.ToInt64(packet.x958db78efcc2c191[5]);
+                long l = Convert.ToInt64(packet.Parameters[5]);
                 if ((l & 0xf0000000L) != 0L)
                 {
-                    buddy.MSNObjectStr = ProtocolUtilities.UrlDecodeText((string)packet.x958db78efcc2c191[6], Encoding.UTF8);
+                    buddy.MSNObjectStr = ProtocolUtilities.UrlDecodeText((string)packet.Parameters[6], Encoding.UTF8);
                 }
             }
         }
 
-        private void HandleBuddyOffline(MsnPacket packet)
+        private void HandleBuddyOffline(MsnCommandMessage packet)
         {
-            string passport = this.GetTextAfterSeparator((string)packet.x958db78efcc2c191[0]);
+            string passport = this.GetTextAfterSeparator((string)packet.Parameters[0]);
             if (BuddyList.ContainsKey(passport))
             {
                 MSNBuddy buddy = (MSNBuddy)BuddyList[passport];
@@ -215,15 +215,15 @@ namespace Synoren.IM.MSN
             }
         }
 
-        private void HandleOwnStatusChanged(MsnPacket packet)
+        private void HandleOwnStatusChanged(MsnCommandMessage packet)
         {
-            this.currentStatus = ParseStatusCode((string)packet.x958db78efcc2c191[1]);
+            this.currentStatus = ParseStatusCode((string)packet.Parameters[1]);
             RaiseOnStatusChanged(this, new EventArgs());
         }
 
-        private void SendChallengeAnswer(MsnPacket packet)
+        private void SendChallengeAnswer(MsnCommandMessage packet)
         {
-            string challengeInfo = imService.CreateChallengeResponse(LicenseUser, LicensePassword, Resources.StringTable._d574bb1a8f3e9cbc("", 1093801252), Resources.StringTable._d574bb1a8f3e9cbc("", 2020812405), (string)packet.x958db78efcc2c191[1]);
+            string challengeInfo = imService.CreateChallengeResponse(LicenseUser, LicensePassword, Resources.StringTable._d574bb1a8f3e9cbc("", 1093801252), Resources.StringTable._d574bb1a8f3e9cbc("", 2020812405), (string)packet.Parameters[1]);
             object[] objArray = new object[4];
             objArray[0] = Resources.StringTable._d574bb1a8f3e9cbc("", 309572237);
             objArray[1] = transactionId++;
@@ -233,16 +233,16 @@ namespace Synoren.IM.MSN
             socket.Send(sendSoap);
         }
 
-        private void HandleAuthenticationReply(MsnPacket packet)
+        private void HandleAuthenticationReply(MsnCommandMessage packet)
         {
             string passportTicket;
             int num;
-            if (packet.x958db78efcc2c191.Count >= 3)
+            if (packet.Parameters.Count >= 3)
             {
-                if (((string)packet.x958db78efcc2c191[1] == Resources.StringTable._d574bb1a8f3e9cbc("", 481329862))
-                    && ((string)packet.x958db78efcc2c191[2] == Resources.StringTable._d574bb1a8f3e9cbc("", 1798065701)))
+                if (((string)packet.Parameters[1] == Resources.StringTable._d574bb1a8f3e9cbc("", 481329862))
+                    && ((string)packet.Parameters[2] == Resources.StringTable._d574bb1a8f3e9cbc("", 1798065701)))
                 {
-                    passportTicket = (string)packet.x958db78efcc2c191[4];
+                    passportTicket = (string)packet.Parameters[4];
                     RaiseOnLog(this, Resources.StringTable._d574bb1a8f3e9cbc("", 589479261));
                     string[] recvSoap;
                     num = 0;
@@ -308,9 +308,9 @@ namespace Synoren.IM.MSN
                     return;
                 }
             }
-            if (packet.x958db78efcc2c191.Count >= 2)
+            if (packet.Parameters.Count >= 2)
             {
-                if ((string)packet.x958db78efcc2c191[1] == Resources.StringTable._d574bb1a8f3e9cbc("", 806074620))
+                if ((string)packet.Parameters[1] == Resources.StringTable._d574bb1a8f3e9cbc("", 806074620))
                 {
                     Logined = true;
                     RaiseOnLogin(this, new EventArgs());
@@ -319,26 +319,26 @@ namespace Synoren.IM.MSN
             }
         }
 
-        private void SendClientVersion(MsnPacket packet)
+        private void SendClientVersion(MsnCommandMessage packet)
         {
             socket.Send(string.Concat(new object[] { Resources.StringTable._d574bb1a8f3e9cbc("", 1817677146), transactionId++, " 0x0409 winnt 5.1 i386 MSNMSGR 14.0.8089.0726 msmsgs ", Account, Resources.StringTable._d574bb1a8f3e9cbc("", 586013599) }));
             RaiseOnLog(this, Resources.StringTable._d574bb1a8f3e9cbc("", 1054993249));
         }
 
-        private void SendUserInfo(MsnPacket packet)
+        private void SendUserInfo(MsnCommandMessage packet)
         {
             socket.Send(string.Concat(new object[] { Resources.StringTable._d574bb1a8f3e9cbc("", 58113379), transactionId++, Resources.StringTable._d574bb1a8f3e9cbc("", 99098571), Account, Resources.StringTable._d574bb1a8f3e9cbc("", 1093269052) }));
             RaiseOnLog(this, Resources.StringTable._d574bb1a8f3e9cbc("", 992398136));
         }
 
-        private void HandleChatRequest(MsnPacket packet)
+        private void HandleChatRequest(MsnCommandMessage packet)
         {
             MSNChatSession chatSession = new MSNChatSession(this);
-            chatSession.Session = (string)packet.x958db78efcc2c191[0];
-            chatSession.ChatPartner = (string)packet.x958db78efcc2c191[4];
+            chatSession.Session = (string)packet.Parameters[0];
+            chatSession.ChatPartner = (string)packet.Parameters[4];
             chatSession.Mode = MSNChatSessionMode.mcsmBuddyRequestYou;
-            chatSession.CKI = (string)packet.x958db78efcc2c191[3];
-            string sendSoap = (string)packet.x958db78efcc2c191[1];
+            chatSession.CKI = (string)packet.Parameters[3];
+            string sendSoap = (string)packet.Parameters[1];
             {
                 int index = sendSoap.IndexOf(Resources.StringTable._d574bb1a8f3e9cbc("", 1196263193));
                 string startType = sendSoap.Substring(0, index);

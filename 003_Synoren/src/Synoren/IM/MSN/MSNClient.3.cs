@@ -14,16 +14,16 @@ namespace Synoren.IM.MSN
         /// <summary>
         /// Reacts to a server reply that either moves this client to a new server, when the marker
         /// looked up first is present, or hands over a chat session for a contact that is waiting
-        /// in chatSessionsByBuddy. Both branches read the address from Info[2] as "host:port".
+        /// in chatSessionsByBuddy. Both branches read the address from Parameters[2] as "host:port".
         /// </summary>
-        private void OpenChatSession(MsnPacket Message)
+        private void OpenChatSession(MsnCommandMessage Message)
         {
-            int serverIndex = Message.Info.IndexOf(Resources.StringTable.Decode("opgfaaof", 831346352));
-            int index = Message.Info.IndexOf("SB");
+            int serverIndex = Message.Parameters.IndexOf(Resources.StringTable.Decode("opgfaaof", 831346352));
+            int index = Message.Parameters.IndexOf("SB");
 
             if (serverIndex >= 0)
             {
-                string ServerInfo = (string)Message.Info[2];
+                string ServerInfo = (string)Message.Parameters[2];
 
                 // With no colon, IndexOf returns -1 and the Substring below throws.
                 int ServerColon = ServerInfo.IndexOf(":");
@@ -73,10 +73,10 @@ namespace Synoren.IM.MSN
                 MSNChatSession session = new MSNChatSession(this);
 
                 session.Mode = MSNChatSessionMode.mcsmYouRequestBuddy;
-                session.CKI = (string)Message.Info[4];
-                session.Session = (string)Message.Info[4];
+                session.CKI = (string)Message.Parameters[4];
+                session.Session = (string)Message.Parameters[4];
 
-                string MessageServerInfo = (string)Message.Info[2];
+                string MessageServerInfo = (string)Message.Parameters[2];
 
                 int Colon = MessageServerInfo.IndexOf(":");
 
@@ -100,18 +100,18 @@ namespace Synoren.IM.MSN
 
                 lock (this.chatSessions)
                 {
-                    // The session is keyed by Info[4], the same value stored in Session and CKI. A
+                    // The session is keyed by Parameters[4], the same value stored in Session and CKI. A
                     // key already in the table makes Add throw.
                     this.chatSessions.Add(session.Session, session);
                 }
             }
         }
 
-        private void HandleEndpointRequest(MsnPacket Message)
+        private void HandleEndpointRequest(MsnCommandMessage Message)
         {
-            // Info[0] must pass the validator before Convert.ToInt32, so a non-numeric value falls
+            // Parameters[0] must pass the validator before Convert.ToInt32, so a non-numeric value falls
             // through to the body handling below instead of throwing.
-            if (this.buddyValidator.IsValid((string)Message.Info[0]) && Convert.ToInt32(Message.Info[0]) == this.LastSyncId)
+            if (this.buddyValidator.IsValid((string)Message.Parameters[0]) && Convert.ToInt32(Message.Parameters[0]) == this.LastSyncId)
             {
                 string body = "<PrivateEndpointData><EpName>" + AdaptersInfo.GetFirstAdapterName() + "</EpName><Idle>false</Idle><ClientType>1</ClientType><State>" + StatusToCode(this.Status) + "</State></PrivateEndpointData>";
 
@@ -125,10 +125,10 @@ namespace Synoren.IM.MSN
                 return;
             }
 
-            if (Message.ByteData == null)
+            if (Message.InnerBody == null)
                 return;
 
-            string strMsg = Encoding.UTF8.GetString(Message.ByteData, 0, Message.ByteData.Length);
+            string strMsg = Encoding.UTF8.GetString(Message.InnerBody, 0, Message.InnerBody.Length);
 
             if (strMsg.IndexOf("<Data>") < 0)
                 return;
@@ -159,9 +159,9 @@ namespace Synoren.IM.MSN
             }
         }
 
-        private void ProcessMessageBody(MsnPacket Message)
+        private void ProcessMessageBody(MsnCommandMessage Message)
         {
-            string Buff = Encoding.UTF8.GetString(Message.ByteData, 0, Message.ByteData.Length);
+            string Buff = Encoding.UTF8.GetString(Message.InnerBody, 0, Message.InnerBody.Length);
 
             string[] Lines = ProtocolUtilities.SplitString(Buff, Resources.StringTable.Decode("gnhianoi", 1423607753), true);
 

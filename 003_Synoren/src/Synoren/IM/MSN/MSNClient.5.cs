@@ -102,7 +102,7 @@ namespace Synoren.IM.MSN
 				Resources.StringTable._d574bb1a8f3e9cbc("",932379154)+content.Length.ToString()+
 				Resources.StringTable._d574bb1a8f3e9cbc("",1609659668)+content;
 			transactionId++;
-			socket._write(command);
+			socket.Send(command);
 		}
 
 		#endregion

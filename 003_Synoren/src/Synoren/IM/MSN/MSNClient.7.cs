@@ -33,7 +33,7 @@ namespace Synoren.IM.MSN
                 Resources.StringTable.GetString("", 618058699) +
                 contactXml;
 
-            socket.WriteText(command);
+            socket.Send(command);
 
             string XMLreq =
                 Resources.StringTable.GetString("", 494227772) +

@@ -540,7 +540,8 @@ namespace Synoren.IM.MSN
 
         private string GetTextAfterSeparator(string originalString)
         {
-            int atCharacterPos = originalString.IndexOf ("@");
+            // A handle is "network:passport", for example "1:bob@example.com".
+            int atCharacterPos = originalString.IndexOf (":");
             if (atCharacterPos >= 0)
             {
                 return originalString.Substring(atCharacterPos + 1, originalString.Length - atCharacterPos - 1);
@@ -586,8 +587,8 @@ namespace Synoren.IM.MSN
             while (packetReader.HasPacket)
             {
                 byte [] restPacket = packetReader.ReadPacket();
-                MsnPacket packet = new MsnPacket();
-                packet.Load(restPacket);
+                MsnCommandMessage packet = new MsnCommandMessage();
+                packet.ParseBytes(restPacket);
                 DispatchMessage(packet);
             }
         }
@@ -598,7 +599,7 @@ namespace Synoren.IM.MSN
             {
                 // The status is sent as the code from StatusToCode, followed by a fixed unsigned
                 // number.
-                this.socket.Send("CHG " + (this.transactionId++) + " " + this.StatusToCode(status) + " " + 2147483680u + "\r\n");
+                this.socket.Send("CHG " + (this.transactionId++) + " " + StatusToCode(status) + " " + 2147483680u + "\r\n");
             }
         }
     }
