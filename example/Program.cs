@@ -3,13 +3,14 @@ using System.Threading;
 using Synoren.IM;
 using Synoren.IM.Jabber;
 using Synoren.IM.MSN;
+using Synoren.IM.Yahoo;
 
 namespace Example
 {
     /// <summary>
     /// Logs in to one network, prints the client's events, sends one message once logged in,
     /// waits a few seconds and logs out.
-    /// Usage: Example jabber|msn account password buddy [server [port]]
+    /// Usage: Example jabber|msn|yahoo account password buddy [server [port]]
     /// </summary>
     static class Program
     {
@@ -17,7 +18,7 @@ namespace Example
         {
             if (args.Length < 4)
             {
-                Console.WriteLine("usage: Example jabber|msn account password buddy [server [port]]");
+                Console.WriteLine("usage: Example jabber|msn|yahoo account password buddy [server [port]]");
                 return 2;
             }
             string network = args[0], account = args[1], password = args[2], buddy = args[3];
@@ -48,6 +49,11 @@ namespace Example
                         msn.SendMessage(message);
                     };
                     client = msn;
+                    break;
+                case "yahoo":
+                    YahooClient yahoo = new YahooClient();
+                    sendMessage = () => yahoo.SendMessage(buddy, "Hello from the example");
+                    client = yahoo;
                     break;
                 default:
                     Console.WriteLine("unknown network: " + network);

@@ -100,6 +100,25 @@ namespace Synoren.Tests
             }
         }
 
+        /// <summary>Waits for the next count bytes after what earlier calls took.</summary>
+        public byte[] ReadBytes(int count, int timeoutMs = 10000)
+        {
+            DateTime until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            lock (received)
+            {
+                while (received.Length - cursor < count)
+                {
+                    TimeSpan left = until - DateTime.UtcNow;
+                    if (left <= TimeSpan.Zero)
+                        throw new TimeoutException(count + " bytes not received");
+                    Monitor.Wait(received, left);
+                }
+                byte[] part = Bytes.GetBytes(received.ToString(cursor, count));
+                cursor += count;
+                return part;
+            }
+        }
+
         /// <summary>Waits until the other side closes the connection.</summary>
         public void WaitClosed(int timeoutMs = 10000)
         {

@@ -1,6 +1,5 @@
 namespace Synoren.IM.Yahoo {
-	public class YahooBuddy {
-		public object Tag;
+	public partial class YahooBuddy {
 		/// <summary>
 		/// Strings default to empty, not null, so unset fields need no null checks.
 		/// </summary>

@@ -63,8 +63,9 @@ namespace Synoren.IM.Yahoo
 			MemoryStream pkt = new MemoryStream();
 			byte[] tmpbuf = new byte[4];
 			byte[] tmpdata = new byte[2];
+			// The magic is written as the string table gives it (four bytes).
 			tmpbuf = Encoding.Default.GetBytes(Resources.StringTable._d574bb1a8f3e9cbc("", 1485056987));
-			pkt.Write(tmpbuf, 0, 4);
+			pkt.Write(tmpbuf, 0, tmpbuf.Length);
 			tmpdata = ProtocolUtilities.IntToBytes(Version, 2);
 			pkt.Write(tmpdata, 0, 2);
 			tmpbuf = ProtocolUtilities.IntToBytes((int)pktdata.Length, 4);

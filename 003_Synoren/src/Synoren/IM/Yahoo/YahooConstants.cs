@@ -114,7 +114,7 @@ public class YahooStatus
 
 
 
-public class YahooBuddy
+public partial class YahooBuddy
 {
 	public string Account = "";
 	public string Group = "";
