@@ -202,6 +202,7 @@ namespace Synoren.Tests
                 notification.Send("XFR 9 SB 127.0.0.1:" + switchboard.Port + " CKI cookie42\r\n");
                 switchboard.Accept();
                 switchboard.WaitFor("USR 1 me@example.com;" + client.MachineId + " cookie42\r\n");
+                Waiter.Until(() => client.ChatSessions.ContainsKey("cookie42"), "the session in the table");
                 MSNChatSession session = (MSNChatSession)client.ChatSessions["cookie42"];
                 Assert.Equal("bob@example.com", session.ChatPartner);
 
