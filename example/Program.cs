@@ -3,6 +3,7 @@ using System.Threading;
 using Synoren.IM;
 using Synoren.IM.Jabber;
 using Synoren.IM.MSN;
+using Synoren.IM.Skype;
 using Synoren.IM.Yahoo;
 
 namespace Example
@@ -10,7 +11,7 @@ namespace Example
     /// <summary>
     /// Logs in to one network, prints the client's events, sends one message once logged in,
     /// waits a few seconds and logs out.
-    /// Usage: Example jabber|msn|yahoo account password buddy [server [port]]
+    /// Usage: Example jabber|msn|yahoo|skype account password buddy [server [port]]
     /// </summary>
     static class Program
     {
@@ -18,7 +19,7 @@ namespace Example
         {
             if (args.Length < 4)
             {
-                Console.WriteLine("usage: Example jabber|msn|yahoo account password buddy [server [port]]");
+                Console.WriteLine("usage: Example jabber|msn|yahoo|skype account password buddy [server [port]]");
                 return 2;
             }
             string network = args[0], account = args[1], password = args[2], buddy = args[3];
@@ -54,6 +55,11 @@ namespace Example
                     YahooClient yahoo = new YahooClient();
                     sendMessage = () => yahoo.SendMessage(buddy, "Hello from the example");
                     client = yahoo;
+                    break;
+                case "skype":
+                    SkypeClient skype = new SkypeClient();
+                    sendMessage = () => skype.SendMessage(buddy, "Hello from the example");
+                    client = skype;
                     break;
                 default:
                     Console.WriteLine("unknown network: " + network);
@@ -91,6 +97,11 @@ namespace Example
             Thread.Sleep(5000);
             client.Logout();
             Console.WriteLine("logged out");
+            if (client is SkypeClient)
+            {
+                // Its two threads are foreground threads that only Exit stops.
+                ((SkypeClient)client).Exit();
+            }
             return 0;
         }
     }

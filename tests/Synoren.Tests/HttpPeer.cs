@@ -15,11 +15,11 @@ namespace Synoren.Tests
     {
         static readonly ConcurrentDictionary<string, HttpPeer> routes = new ConcurrentDictionary<string, HttpPeer>();
         readonly HttpListener listener = new HttpListener();
-        readonly Func<HttpListenerRequest, string, string> answer;
+        readonly Func<HttpListenerContext, string, string> answer;
         public readonly string BaseUrl;
 
-        /// <summary>answer gets each request with its body and returns the reply body.</summary>
-        public HttpPeer(Func<HttpListenerRequest, string, string> answer)
+        /// <summary>answer gets each request with its body, may set headers, and returns the reply body.</summary>
+        public HttpPeer(Func<HttpListenerContext, string, string> answer)
         {
             this.answer = answer;
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
@@ -53,7 +53,7 @@ namespace Synoren.Tests
                 {
                     HttpListenerContext context = listener.GetContext();
                     string body = new System.IO.StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                    byte[] reply = Encoding.UTF8.GetBytes(answer(context.Request, body) ?? "");
+                    byte[] reply = Encoding.UTF8.GetBytes(answer(context, body) ?? "");
                     context.Response.ContentLength64 = reply.Length;
                     context.Response.OutputStream.Write(reply, 0, reply.Length);
                     context.Response.Close();

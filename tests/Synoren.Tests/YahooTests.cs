@@ -46,7 +46,7 @@ namespace Synoren.Tests
 
         static HttpPeer CapacityPage()
         {
-            HttpPeer capacity = new HttpPeer((request, body) => request.Url.AbsolutePath == "/capacity" ? "COLO_CAPACITY=1\r\nCS_IP_ADDRESS=127.0.0.1\r\n" : null);
+            HttpPeer capacity = new HttpPeer((context, body) => context.Request.Url.AbsolutePath == "/capacity" ? "COLO_CAPACITY=1\r\nCS_IP_ADDRESS=127.0.0.1\r\n" : null);
             capacity.Route("http://vcs1.msg.yahoo.com");
             return capacity;
         }
@@ -90,7 +90,7 @@ namespace Synoren.Tests
                 NewClient(closedPort).Login();
                 Waiter.Until(() => events.Any(e => e.StartsWith("error ")), "OnError for a server that is down");
             }
-            using (HttpPeer down = new HttpPeer((request, body) => null))
+            using (HttpPeer down = new HttpPeer((context, body) => null))
             {
                 down.Route("http://vcs1.msg.yahoo.com");
             }

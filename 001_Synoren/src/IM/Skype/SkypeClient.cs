@@ -46,7 +46,7 @@ namespace Synoren.IM.Skype
 
 				SetStatus(SkypeStatus2Str(value));
 
-				RaiseStatusChanged(this, new EventArgs());
+				RaiseOnStatusChanged(this, new EventArgs());
 			}
 		}
 
@@ -168,7 +168,7 @@ namespace Synoren.IM.Skype
 
 			asyncSend("del_buddy", "forward_to_server", str);
 
-			RaiseDeleteBuddy(this, buddy);
+			RaiseOnDeleteBuddy(this, buddy);
 			BuddyList.Remove(buddy);
 		}
 
@@ -518,8 +518,8 @@ namespace Synoren.IM.Skype
 							Logined = true;
 							Nickname = message["data"]["edata"]["alias"].ToString();
 
-							RaiseLogin(this, new EventArgs());
-							RaiseLog(this, "Login succeeded.");
+							RaiseOnLogin(this, new EventArgs());
+							RaiseOnLog(this, "Login succeeded.");
 
 							Status = mStatus;
 
@@ -565,7 +565,7 @@ namespace Synoren.IM.Skype
 					{
 						if (message["data"]["method"].ToString() == "recv_im")
 						{
-							RaiseMessage(this, message["data"]["edata"]["buid"].ToString(),
+							RaiseOnMessage(this, message["data"]["edata"]["buid"].ToString(),
 								Global.MessageCheckRegister(message["data"]["edata"]["msg"].ToString()));
 
 							setMsgAsRead(message["data"]["edata"]["buid"].ToString(), message["data"]["edata"]["index"].ToString());
@@ -583,7 +583,7 @@ namespace Synoren.IM.Skype
 
 								foreach (JObject msg in msgs)
 								{
-									RaiseOfflineMessage(this, msg["buid"].ToString(),
+									RaiseOnOfflineMessage(this, msg["buid"].ToString(),
 										Global.MessageCheckRegister(msg["msg"].ToString()),
 										new DateTime(1970, 1, 1).AddSeconds(Convert.ToInt32(msg["timestamp"].ToString())));
 
@@ -632,7 +632,7 @@ namespace Synoren.IM.Skype
 							buddy.Status = Str2SkypeStatus(item["primitive"].ToString());
 							buddy.Nickname = item["alias"].ToString();
 
-							RaiseBuddyStatusChanged(this, buddy.Account);
+							RaiseOnBuddyStatusChanged(this, buddy.Account);
 						}
 					}
 
@@ -642,7 +642,7 @@ namespace Synoren.IM.Skype
 
 						if (BuddyList.ContainsKey(removed))
 						{
-							RaiseDeleteBuddy(this, removed);
+							RaiseOnDeleteBuddy(this, removed);
 							BuddyList.Remove(removed);
 						}
 					}
@@ -682,18 +682,18 @@ namespace Synoren.IM.Skype
 
 						if (!isInitialList)
 						{
-							RaiseAddBuddy(this, buddy.Account);
+							RaiseOnAddBuddy(this, buddy.Account);
 						}
 					}
 
 					if (hasNewGroup)
 					{
-						RaiseReceiveGroupList(this, new EventArgs());
+						RaiseOnReceiveGroupList(this, new EventArgs());
 					}
 
 					if (hasNewBuddy && isInitialList)
 					{
-						RaiseReceiveBuddyList(this, new EventArgs());
+						RaiseOnReceiveBuddyList(this, new EventArgs());
 					}
 				}
 			}
@@ -701,9 +701,9 @@ namespace Synoren.IM.Skype
 
 		private void Authenticate()
 		{
-			RaiseLog(this, "Authenticate account...");
+			RaiseOnLog(this, "Authenticate account...");
 
-			var result = Synoren.IMLicense.SkypeAuth.SkypeAuthString(LicenseServer, LicenseKey, LicensePassword,
+			var result = Synoren.IMLicense.SkypeAuth.SkypeAuthString(LicenseServer, LicenseUser, LicensePassword,
 				xid, iat, ssid, SEQID, Account, Password);
 
 			IsLogined = true;
@@ -747,8 +747,8 @@ namespace Synoren.IM.Skype
 
 			if (!IsExit)
 			{
-				RaiseLog(this, "Logout.");
-				RaiseLogout(this, new EventArgs());
+				RaiseOnLog(this, "Logout.");
+				RaiseOnLogout(this, new EventArgs());
 			}
 		}
 
@@ -761,7 +761,7 @@ namespace Synoren.IM.Skype
 
 			HasLogining = true;
 
-			RaiseLog(this, "Start logining...");
+			RaiseOnLog(this, "Start logining...");
 
 			Logined = false;
 			IsLogined = false;
@@ -795,7 +795,7 @@ namespace Synoren.IM.Skype
 			catch (Exception ex)
 			{
 				HasLogining = false;
-				RaiseLog(this, "Login: " + ex.Message);
+				RaiseOnLog(this, "Login: " + ex.Message);
 			}
 		}
 

@@ -437,6 +437,8 @@ namespace Synoren.IM
 		protected string LicenseUser;
 		protected string LicensePassword;
 		
+		protected string LicenseServer = "";
+		
 		public IMBase()
 		{
 			System.Net.ServicePointManager.CertificatePolicy = new TrustAllCertificatePolicy();
