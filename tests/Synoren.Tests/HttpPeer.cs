@@ -22,11 +22,7 @@ namespace Synoren.Tests
         public HttpPeer(Func<HttpListenerContext, string, string> answer)
         {
             this.answer = answer;
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseUrl = "http://127.0.0.1:" + port;
+            BaseUrl = "http://127.0.0.1:" + TcpPeer.FreePort();
             listener.Prefixes.Add(BaseUrl + "/");
             listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();

@@ -84,9 +84,7 @@ namespace Synoren.Tests
         [Fact]
         public void UnreachableServerIsReportedThroughOnError()
         {
-            int closedPort;
-            using (TcpPeer unused = new TcpPeer())
-                closedPort = unused.Port;
+            int closedPort = TcpPeer.FreePort();
             MSNClient client = Watch(new LocalMSNClient(closedPort));
             client.Login();
             Waiter.Until(() => events.Any(e => e.StartsWith("error ")), "OnError");

@@ -18,10 +18,7 @@ namespace Synoren.Tests
 
         public ProsodyServer()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = TcpPeer.FreePort();
 
             Directory.CreateDirectory(Path.Combine(folder, "data"));
             string config = Path.Combine(folder, "prosody.cfg.lua");

@@ -25,6 +25,16 @@ namespace Synoren.Tests
             listener.Start();
         }
 
+        /// <summary>A port on 127.0.0.1 that nothing listens on right now.</summary>
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
         public int Port
         {
             get { return ((IPEndPoint)listener.LocalEndpoint).Port; }

@@ -84,9 +84,7 @@ namespace Synoren.Tests
         {
             using (HttpPeer capacity = CapacityPage())
             {
-                int closedPort;
-                using (TcpPeer unused = new TcpPeer())
-                    closedPort = unused.Port;
+                int closedPort = TcpPeer.FreePort();
                 NewClient(closedPort).Login();
                 Waiter.Until(() => events.Any(e => e.StartsWith("error ")), "OnError for a server that is down");
             }
