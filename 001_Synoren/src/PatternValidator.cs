@@ -13,7 +13,7 @@ namespace Synoren
             Console.Write("Enter Test String: ");
             str = Console.ReadLine();
 
-            if (test.IsNotMatchingPatternB(str))  
+            if (!test.IsNotMatchingPatternB(str))  
             {
                 Console.WriteLine("{0} is valid email address.", str);
                 return;

@@ -234,5 +234,14 @@ namespace Synoren.Tests
                 switchboard.WaitClosed();
             }
         }
+
+        [Fact]
+        public void MimeValueTakesPositionalAndNamedAttributes()
+        {
+            MimeValue value = "text/plain; charset=UTF-8; flag";
+            Assert.Equal("text/plain", value.Value);
+            Assert.Equal("UTF-8", value["charset"]);
+            Assert.Equal(" flag", value[1]);
+        }
     }
 }

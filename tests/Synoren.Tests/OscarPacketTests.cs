@@ -49,6 +49,14 @@ namespace Synoren.Tests
         }
 
         [Fact]
+        public void BufferWithoutFlapMarkerIsNotAPacket()
+        {
+            byte[] whole = BuildPacket();
+            whole[0] = 0x41;
+            Assert.False(new FlapPacket().TryParse(new MemoryStream(whole)));
+        }
+
+        [Fact]
         public void TlvLongerThanPayloadIsNotRead()
         {
             SnacPacket snac = new SnacPacket();

@@ -155,6 +155,10 @@ namespace Synoren.Tests
                     gateway.Deliver("blist", "buddy_status", "[{\"buid\":\"bob\",\"alias\":\"Bobby\",\"primitive\":\"busy\"}]");
                     WaitEvent("status bob");
                     Assert.Equal(SkypeStatus.Busy, ((SkypeBuddy)client.BuddyList["bob"]).Status);
+                    gateway.Deliver("blist", "buddy_status", "[{\"buid\":\"bob\",\"alias\":\"Bobby\",\"primitive\":\"idle\"},{\"buid\":\"carol\",\"alias\":\"Carol\",\"primitive\":\"invisible\"}]");
+                    WaitEvent("status carol");
+                    Assert.Equal(SkypeStatus.Away, ((SkypeBuddy)client.BuddyList["bob"]).Status);
+                    Assert.Equal(SkypeStatus.Invisible, ((SkypeBuddy)client.BuddyList["carol"]).Status);
 
                     gateway.Deliver("blist", "buddy_request", "{\"buid\":\"dave\",\"msg\":\"hi\"}");
                     gateway.WaitRequest("auth_add");

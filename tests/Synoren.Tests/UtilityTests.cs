@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text;
 using Xunit;
 
@@ -62,6 +63,29 @@ namespace Synoren.Tests
             Assert.Equal("ab", Encoding.ASCII.GetString(Global.ExtractNonHTML(Encoding.ASCII.GetBytes("<b>a</b>b>"))));
             Assert.Equal(new byte[] { 0x00, 0x41 }, ProtocolUtilities.SwapBytePairs(new byte[] { 0x41, 0x00 }));
             Assert.Equal(new byte[] { 2, 1, 3 }, Global.UnicodeReverse(new byte[] { 1, 2, 3 }));
+        }
+
+        [Fact]
+        public void EmailPromptAnswersByThePattern()
+        {
+            TextReader oldIn = Console.In;
+            TextWriter oldOut = Console.Out;
+            try
+            {
+                foreach (string[] answer in new[] { new[] { "bob@example.org", "is valid" }, new[] { "bob", "is not valid" } })
+                {
+                    StringWriter output = new StringWriter();
+                    Console.SetIn(new StringReader(answer[0] + "\n"));
+                    Console.SetOut(output);
+                    PatternValidator.Run();
+                    Assert.Contains(answer[0] + " " + answer[1] + " email address.", output.ToString());
+                }
+            }
+            finally
+            {
+                Console.SetIn(oldIn);
+                Console.SetOut(oldOut);
+            }
         }
 
         [Fact]

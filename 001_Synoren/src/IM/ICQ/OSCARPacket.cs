@@ -86,7 +86,7 @@ namespace Synoren.IM.ICQ
 			ms.Read(marker, 0, 1);
 			if (marker[0] != 42)
 			{
-				return true;
+				return false;
 			}
 
 			byte[] channel = new byte[1];

@@ -138,7 +138,10 @@ namespace Synoren.IM.Jabber
 		{
 			base.Logout();
 
-			secureSocket.Close();
+			if (secureSocket != null)
+			{
+				secureSocket.Close();
+			}
 			
 			m_Status = JabberStatus.jsOffline;
 
@@ -239,15 +242,16 @@ namespace Synoren.IM.Jabber
 					SocketType.Stream, ProtocolType.Tcp);
 				
 				auth_id = 1;
+				socketBuffer = null;
 				
 				IPEndPoint ipep;
 				if (ConnectServer=="") 
 				{
-					ipep = new IPEndPoint(Dns.GetHostEntry(Server).AddressList[0], ServerPort);
+					ipep = new IPEndPoint(Array.Find(Dns.GetHostEntry(Server).AddressList, a => a.AddressFamily == AddressFamily.InterNetwork), ServerPort);
 				}
 				else 
 				{
-					ipep = new IPEndPoint(Dns.GetHostEntry(ConnectServer).AddressList[0], ServerPort);
+					ipep = new IPEndPoint(Array.Find(Dns.GetHostEntry(ConnectServer).AddressList, a => a.AddressFamily == AddressFamily.InterNetwork), ServerPort);
 				}
 				secureSocket.BeginConnect(ipep,new AsyncCallback(this.OnConnect), null);
 			}
@@ -302,10 +306,13 @@ namespace Synoren.IM.Jabber
 			
 			try 
 			{
-				// Enter the receiving loop.
-				socketBuffer = new Byte[4096];
-				secureSocket.BeginReceive(socketBuffer, 0, socketBuffer.Length, 
-					SocketFlags.None, new AsyncCallback(this.OnReceive), null);
+				// Enter the receiving loop once, after the first send; OnReceive keeps it going.
+				if(socketBuffer == null)
+				{
+					socketBuffer = new Byte[4096];
+					secureSocket.BeginReceive(socketBuffer, 0, socketBuffer.Length, 
+						SocketFlags.None, new AsyncCallback(this.OnReceive), null);
+				}
 			}
 			catch 
 			{
@@ -319,7 +326,7 @@ namespace Synoren.IM.Jabber
 				int bytesRead = secureSocket.EndReceive(ar);
 				string xmlLine = Encoding.UTF8.GetString(socketBuffer, 0, bytesRead).Trim(new char[]{'\0'});
 
-				if(bytesRead > 1)
+				if(bytesRead > 0)
 				{
 					if(xmlLine.Length > 0)
 					{
@@ -349,7 +356,7 @@ namespace Synoren.IM.Jabber
 						}
 					}
 				
-					// wait for a response from the server again, unless a send restarts receiving
+					// wait for a response from the server again
 					if(!bTlsInited)
 					{
 						bTlsInited = true;
@@ -367,9 +374,8 @@ namespace Synoren.IM.Jabber
 		#region message send via socket
 		private void ClientSendMsg(string msg)
 		{
-			bTlsInited = true;
-			this.socketBuffer = Encoding.UTF8.GetBytes(msg);
-			this.secureSocket.BeginSend(this.socketBuffer, 0, this.socketBuffer.Length, SocketFlags.None, new AsyncCallback(this.OnSend), null);
+			byte[] sendBuffer = Encoding.UTF8.GetBytes(msg);
+			this.secureSocket.BeginSend(sendBuffer, 0, sendBuffer.Length, SocketFlags.None, new AsyncCallback(this.OnSend), null);
 		}
 		#endregion
 
@@ -394,7 +400,11 @@ namespace Synoren.IM.Jabber
 			{
 				foreach(XmlNode childNode in node.ChildNodes)
 				{
-					SearchXmlNode(childNode, sElement);
+					XmlNode found = childNode.Name == sElement ? childNode : SearchXmlNode(childNode, sElement);
+					if(found != null)
+					{
+						return found;
+					}
 				}
 
 				if(node.Name == sElement)

@@ -56,7 +56,7 @@ namespace Synoren.IM.MSN {
 		public bool IsTimeout {
 			get {
 				TimeSpan t = DateTime.Now-this._lastTransactionTime;
-				if((t.Minutes*60+t.Seconds)>=kIDLE_TIMEOUT)
+				if(t.TotalSeconds>=kIDLE_TIMEOUT)
 				{
 					if(this._mySocket!=null)
 					{
@@ -348,7 +348,7 @@ namespace Synoren.IM.MSN {
 					}
 					if(command.CommandName==Constants.kSEND_INVITATION && this.Buddies.IndexOf(command.CommandArguments[0])<0)
 					{
-						this.Buddies.Add(command.CommandArguments[1]);
+						this.Buddies.Add(command.CommandArguments[0]);
 						this._client.FireOnChatSessionBuddyEnter(this._client,this,(string)command.CommandArguments[0]);
 					}
 					else if(this.Buddies.IndexOf(command.CommandArguments[3])<0)

@@ -53,7 +53,7 @@ namespace Synoren.IM.MSN{
 		}
 
 		public void LogoutAll(){
-			foreach(DictionaryEntry de in MPOPList){
+			foreach(DictionaryEntry de in new Hashtable(MPOPList)){
 				MSNMPOP aimpop=(MSNMPOP)de.Value;
 				// Skips this client's own endpoint so that Logout below signs it out once, after
 				// the others.
@@ -132,7 +132,7 @@ namespace Synoren.IM.MSN{
 
 		private string RemoveHeaderPrefix(string url){
 			int i=url.IndexOf("://");
-			if(i>=0)return url.Substring(i+1,url.Length-i-1);
+			if(i>=0)return url.Substring(i+3,url.Length-i-3);
 			return url;
 		}
 

@@ -24,10 +24,10 @@ string xml = lines[lines.Length - 1];
 // "</sep></user>" first so that LoadXml does not reject it; the check uses "> 0", so a match at
 // the very start of the line is left as is.
 if(xml.IndexOf("</sep></userP") > 0) xml = xml.Replace("</sep></userP", "</sep></user>");
-// A parse failure is reported through FireOnError, but processing continues with whatever the
-// document holds, so later steps must cope with a document that has no root.
+// A parse failure is reported through FireOnError and ends processing, since the document then
+// has no root.
 try{ document.LoadXml(xml);
-}catch{ FireOnError(this, xml);
+}catch{ FireOnError(this, xml); return;
 }
 string command = (string) message.x958db78efcc2c191[0];
 if(command == "PUT") {
@@ -176,7 +176,7 @@ string email = RemoveHeaderPrefix(((string) message.x958db78efcc2c191[1]));
 if(!BuddyList.ContainsKey(email)) return;
 MSNBuddy buddy = (MSNBuddy) BuddyList[email];
 buddy.Nickname = Global.UrlDecode(((string) message.x958db78efcc2c191[3]), System.Text.Encoding.UTF8);
-buddy.Status = StringtoMSNStatus(((string) message.x958db78efcc2c191[1]));
+buddy.Status = StringtoMSNStatus(((string) message.x958db78efcc2c191[0]));
 RaiseBuddyStatusChanged(this, buddy.Email);
 // Fields 4 and 5 are needed below; with fewer than six fields, only the nickname and status are
 // updated.

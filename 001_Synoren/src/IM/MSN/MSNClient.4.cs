@@ -114,14 +114,15 @@ namespace Synoren.IM.MSN
             socket.ErrorOccurred += new ErrorHandler(socketOnError);
             socket.DataReceived += new DataReceiveEventHandler(socketOnDataReceive);
             IPEndPoint svr;
-            if (server.IndexOf("1.1.1.1") >= 0) // resolve the host name
+            IPAddress address;
+            if (!IPAddress.TryParse(server, out address)) // resolve the host name
             {
                 IPHostEntry entry = Dns.GetHostEntry(server);
                 svr = new IPEndPoint(entry.AddressList[0], Convert.ToInt32(ip));
             }
             else
             {
-                svr = new IPEndPoint(IPAddress.Parse(server), Convert.ToInt32(ip));
+                svr = new IPEndPoint(address, Convert.ToInt32(ip));
             }
             socket.Connect(svr);
             RaiseLog(this, "Connected to SB!");
@@ -140,7 +141,8 @@ namespace Synoren.IM.MSN
                 {
                     buddyhandle = (string)BuddyHandleString.Value;
                     accept = true;
-                    buddyAddYouRequestHandler(this, buddyhandle, ref accept);
+                    if (buddyAddYouRequestHandler != null)
+                        buddyAddYouRequestHandler(this, buddyhandle, ref accept);
                     if (accept)
                     {
                         AddBuddy(buddyhandle);

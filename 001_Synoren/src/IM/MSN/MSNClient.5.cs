@@ -71,9 +71,9 @@ namespace Synoren.IM.MSN
 						{
 							XmlNode connectionResult = connectionResults[0];
 							MSNBuddy buddy = new MSNBuddy();
-							buddy.Email = connectionResult.SelectSingleNode("Email", nsManager).InnerText.ToLower();
-							buddy.ID = connectionResult.SelectSingleNode("MembershipId", nsManager).InnerText.ToLower();
-							buddy.Nickname = Global.UrlDecode(connectionResult.SelectSingleNode("Nickname", nsManager).InnerText, Encoding.UTF8);
+							buddy.Email = connectionResult.SelectSingleNode("AddressBook:Email", nsManager).InnerText.ToLower();
+							buddy.ID = connectionResult.SelectSingleNode("AddressBook:MembershipId", nsManager).InnerText.ToLower();
+							buddy.Nickname = Global.UrlDecode(connectionResult.SelectSingleNode("AddressBook:Nickname", nsManager).InnerText, Encoding.UTF8);
 							if (!BuddyList.ContainsKey(buddy.Email))
 							{
 								BuddyList.Add(buddy.Email, buddy);
@@ -85,18 +85,18 @@ namespace Synoren.IM.MSN
 			}
 			string[] address = email.Split(new char[1] { '@' });
 			string[] payloadParts = new string[5];
-			payloadParts[0] = "MSNMSGR:";
+			payloadParts[0] = "<ml><d n=\"";
 			payloadParts[1] = SecurityElement.Escape(address[1]);
-			payloadParts[2] = "\" y=\"";
+			payloadParts[2] = "\"><c n=\"";
 			payloadParts[3] = SecurityElement.Escape(address[0]);
 			payloadParts[4] = "\" t=\"1\"><s l=\"3\" n=\"IM\" /><s l=\"3\" n=\"PE\" /><s l=\"3\" n=\"PF\"/></c></d></ml>";
 			string payload = string.Concat(payloadParts);
 			object[] messageParts = new object[6];
-			messageParts[0] = "Sending MSNSLP/1.0 INVITE:";
+			messageParts[0] = "SDG ";
 			messageParts[1] = transactionId++;
-			messageParts[2] = " bytes to switchboard";
+			messageParts[2] = " ";
 			messageParts[3] = payload.Length;
-			messageParts[4] = " ";
+			messageParts[4] = "\r\n";
 			messageParts[5] = payload;
 			string message = string.Concat(messageParts);
 			socket.x2de48dbd5ff873e9(message);

@@ -117,7 +117,8 @@ namespace Synoren.IM.MSN {
                             }
                             else {
                                 handled = true;
-                                this.buddyAddYouRequestHandler(this, handle, ref handled);
+                                if (this.buddyAddYouRequestHandler != null)
+                                    this.buddyAddYouRequestHandler(this, handle, ref handled);
                                 if (handled)
                                     x57d3e5032f2dfe78(handle);
                             }

@@ -23,8 +23,11 @@ namespace Synoren.IM.MSN
 			}
 		}
 
+		/// <summary>Orders positional (int) keys before named (string) keys, each kind by its own order.</summary>
+		private static readonly Comparer<object> KeyOrder = Comparer<object>.Create((a, b) => a.GetType() == b.GetType() ? Comparer<object>.Default.Compare(a, b) : (a is int ? -1 : 1));
+
 		/// <summary>The attributes of this MIME value.</summary>
-		private SortedList<object, string> _attributes = new SortedList<object, string>();
+		private SortedList<object, string> _attributes = new SortedList<object, string>(KeyOrder);
 
 		/// <summary>
 		/// Create a new MIME value with the specified main value
@@ -113,7 +116,7 @@ namespace Synoren.IM.MSN
 
 			// Get the main value and attributes
 			main = str;
-			attributes = new SortedList<object, string>();
+			attributes = new SortedList<object, string>(KeyOrder);
 			if (main.IndexOf(";") >= 0)
 			{
 				// Split the value into the main value and attributes

@@ -201,7 +201,8 @@ return(BuildObjectString());
 }
 }
 protected virtual string BuildObjectString(){
-CreateDataStream();
+// Size and hash come from the local file only for an object not parsed from a peer's data.
+if(RawData==null) CreateDataStream();
 object[] packobjs={
 string.Intern(ResourceStrings.StringDecoder.DecodeString("",1136871594)),Creator,
 string.Intern(ResourceStrings.StringDecoder.DecodeString("",643389769)),Size,

@@ -260,6 +260,8 @@ namespace Synoren.IM.Skype
 				case "busy":
 					return SkypeStatus.Busy;
 				case "invisible":
+					return SkypeStatus.Invisible;
+				case "idle":
 					return SkypeStatus.Away;
 			}
 
@@ -345,6 +347,7 @@ namespace Synoren.IM.Skype
 			while (!IsExit)
 			{
 				bool bJSON = false; ;
+				BuddyRecord model = null;
 
 				try
 				{
@@ -366,7 +369,7 @@ namespace Synoren.IM.Skype
 					{
 						bJSON = true;
 
-						BuddyRecord model = (BuddyRecord)m_Sends[0];
+						model = (BuddyRecord)m_Sends[0];
 						method = model.Label;
 
 						if (model.Label == "rest_rpc")
@@ -416,7 +419,7 @@ namespace Synoren.IM.Skype
 					{
 						lock (m_Sends)
 						{
-							m_Sends.RemoveAt(0);
+							m_Sends.Remove(model);
 						}
 					}
 				}
