@@ -82,6 +82,24 @@ namespace Synoren.Tests
         }
 
         [Fact]
+        public void DigestChallengeWithRealmFirstIsAnswered()
+        {
+            using (TcpPeer peer = new TcpPeer())
+            {
+                JabberClient client = NewClient(peer.Port);
+                client.ClientAuthMetod = JabberAuthMethod.jamMD5;
+                client.Login();
+                peer.Accept();
+                peer.WaitFor("xmlns='jabber:client'>");
+                string digest = Convert.ToBase64String(Encoding.UTF8.GetBytes("realm=\"localhost\",nonce=\"abc\""));
+                peer.Send(ServerHeader + "<challenge xmlns='urn:ietf:params:xml:ns:xmpp-sasl'>" + digest + "</challenge>");
+                // The licence service that computes the answer refuses; the answer still goes out.
+                peer.WaitFor("<response xmlns=\"urn:ietf:params:xml:ns:xmpp-sasl\"></response>");
+                Assert.Contains(events, e => e.StartsWith("error "));
+            }
+        }
+
+        [Fact]
         public void LoginRaisesOnLoginWithTheRoster()
         {
             using (TcpPeer peer = new TcpPeer())
@@ -106,8 +124,8 @@ namespace Synoren.Tests
                 JabberClient client = LoggedIn(peer);
                 JabberBuddy bob = (JabberBuddy)client.BuddyList["bob@localhost"];
 
-                peer.Send("<presence from='bob@localhost/home'><priority>1</priority></presence>");
-                Waiter.Until(() => bob.Status == JabberStatus.jsOnline, "online");
+                peer.Send("<presence from='bob@localhost/home'/>");
+                Waiter.Until(() => bob.Status == JabberStatus.jsOnline, "online without priority");
                 peer.Send("<presence from='bob@localhost/home'><priority>1</priority><show>away</show><status>out+now</status></presence>");
                 Waiter.Until(() => bob.Status == JabberStatus.jsAway, "away");
                 Assert.Equal("out now", bob.StatusMessage);
@@ -138,7 +156,7 @@ namespace Synoren.Tests
                 peer.Send("<presence from='friend@localhost/x' type='subscribe'/>");
                 Assert.Contains("to='friend@localhost' type='subscribed' />", peer.WaitFor("<presence xmlns='jabber:client' to='friend@localhost' type='subscribe' />"));
                 peer.Send("<presence from='spam@localhost' type='subscribe'/>");
-                peer.WaitFor("<iq xmlns='jabber:client' to='spam@localhost' type='unsubscribed' />");
+                peer.WaitFor("<presence xmlns='jabber:client' to='spam@localhost' type='unsubscribed' />");
                 Assert.Contains("request friend@localhost", events);
                 Assert.Contains("request spam@localhost", events);
             }
@@ -150,9 +168,14 @@ namespace Synoren.Tests
             using (TcpPeer peer = new TcpPeer())
             {
                 JabberClient client = LoggedIn(peer);
-                peer.Send("<iq type='set' id='p1'><query xmlns='jabber:iq:roster'><item jid='dave@localhost' subscription='to'/></query></iq>");
+                // A character split across two reads arrives whole.
+                byte[] push = Encoding.UTF8.GetBytes("<iq type='set' id='p1'><query xmlns='jabber:iq:roster'><item jid='dave@localhost' subscription='to'><group>Fr\u00e9unde</group></item></query></iq>");
+                int split = Array.IndexOf(push, (byte)0xC3) + 1;
+                peer.Send(push.Take(split).ToArray());
+                System.Threading.Thread.Sleep(200);
+                peer.Send(push.Skip(split).ToArray());
                 WaitEvent("add dave@localhost");
-                Assert.True(client.BuddyList.ContainsKey("dave@localhost"));
+                Assert.Equal("Fr\u00e9unde", ((JabberBuddy)client.BuddyList["dave@localhost"]).Group);
 
                 peer.Send("<iq type='set' id='p2'><query xmlns='jabber:iq:roster'><item jid='bob@localhost' subscription='remove'/></query></iq>");
                 WaitEvent("delete bob@localhost");
@@ -170,10 +193,10 @@ namespace Synoren.Tests
             {
                 JabberClient client = LoggedIn(peer);
                 client.AddBuddy("dave@localhost");
-                Assert.Contains("<iq xmlns='jabber:client' to='dave@localhost' type='subscribe'/><presence xmlns='jabber:client' to='dave@localhost' type='subscribed' />",
+                Assert.Contains("<presence xmlns='jabber:client' to='dave@localhost' type='subscribe'/><presence xmlns='jabber:client' to='dave@localhost' type='subscribed' />",
                     peer.WaitFor("<item jid='dave@localhost'/></query></iq>"));
                 client.DeleteBuddy("dave@localhost");
-                peer.WaitFor("<iq xmlns='jabber:client' to='dave@localhost' type='unsubscribed'/>");
+                Assert.Contains("<iq type='set' id='roster_remove'><query xmlns='jabber:iq:roster'>", peer.WaitFor("<item jid='dave@localhost' subscription='remove'/></query></iq>"));
 
                 client.Status = JabberStatus.jsAway;
                 peer.WaitFor("<presence xmlns='jabber:client'><show>away</show></presence>");

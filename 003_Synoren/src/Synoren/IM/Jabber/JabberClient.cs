@@ -147,7 +147,7 @@ namespace Synoren.IM.Jabber
 		public void AddBuddy(string buddy)
 		{
 			string jid = SecurityElement.Escape(buddy);
-			socket.Send("<iq xmlns='jabber:client' to='" + jid + "' type='subscribe'/>" +
+			socket.Send("<presence xmlns='jabber:client' to='" + jid + "' type='subscribe'/>" +
 							  "<presence xmlns='jabber:client' to='" + jid + "' type='subscribed' />");
 			socket.Send(@"<iq type='set' id='roster_add'><query xmlns='jabber:iq:roster'>" +
 							  "<item jid='" + jid + "'/></query></iq>");
@@ -159,7 +159,8 @@ namespace Synoren.IM.Jabber
 		/// <param name="buddy"></param>
 		public void DeleteBuddy(string buddy)
 		{
-			socket.Send("<iq xmlns='jabber:client' to='" + SecurityElement.Escape(buddy) + @"' type='unsubscribed'/>");
+			socket.Send(@"<iq type='set' id='roster_remove'><query xmlns='jabber:iq:roster'>" +
+							  "<item jid='" + SecurityElement.Escape(buddy) + "' subscription='remove'/></query></iq>");
 		}
 
 		/// <summary>
@@ -342,12 +343,14 @@ namespace Synoren.IM.Jabber
 							return;
 						}
 						byte[] challengeBytes = Convert.FromBase64String(el.InnerXml);
-						string challenge = Encoding.UTF8.GetString(challengeBytes, 0, challengeBytes.Length);
+						string digest = Encoding.UTF8.GetString(challengeBytes, 0, challengeBytes.Length);
+						string challenge = digest;
 						int startIndex = challenge.IndexOf("nonce=\"");
 						challenge = challenge.Substring(startIndex + "nonce=\"".Length, challenge.Length - "nonce=\"".Length - startIndex);
 						startIndex = challenge.IndexOf("\"");
 						string nonce = challenge.Substring(0, startIndex);
-						challenge = challenge.Substring(startIndex + 2, challenge.Length - 2 - startIndex);
+						// The realm may stand anywhere in the challenge; without one it is empty (RFC 2831).
+						challenge = digest.IndexOf("realm=\"") >= 0 ? digest : "realm=\"\"";
 						startIndex = challenge.IndexOf("realm=\"");
 						challenge = challenge.Substring(startIndex + "realm=\"".Length, challenge.Length - "realm=\"".Length - startIndex);
 						startIndex = challenge.IndexOf("\"");
@@ -421,11 +424,11 @@ namespace Synoren.IM.Jabber
 								string jid = SecurityElement.Escape(str1);
 								if (!flag)
 								{
-									socket.Send("<iq xmlns='jabber:client' to='" + jid +
+									socket.Send("<presence xmlns='jabber:client' to='" + jid +
 													  "' type='unsubscribed' />");
 									return;
 								}
-								socket.Send("<iq xmlns='jabber:client' to='" + jid +
+								socket.Send("<presence xmlns='jabber:client' to='" + jid +
 												  "' type='subscribed' />");
 								socket.Send("<presence xmlns='jabber:client' to='" + jid + @"' type='subscribe' />");
 								return;
@@ -443,7 +446,7 @@ namespace Synoren.IM.Jabber
 							}
 							else if (el.Attributes["type"] == null || el.Attributes["type"].InnerText != "unavailable")
 							{
-								if (FindNodeFirstByName(el, "priority") != null)
+								if (el.Attributes["type"] == null || FindNodeFirstByName(el, "priority") != null)
 								{
 									if (FindNodeFirstByName(el, "error") != null)
 									{
@@ -513,14 +516,14 @@ namespace Synoren.IM.Jabber
 						JabberBuddy buddy = null;
 						foreach (XmlNode item in query.ChildNodes)
 						{
-							if (Logined && item.Attributes["subscription"].InnerText == "remove" &&
+							string subscription = item.Attributes["subscription"] == null ? "none" : item.Attributes["subscription"].InnerText;
+							if (Logined && subscription == "remove" &&
 								BuddyList.ContainsKey(item.Attributes["jid"].InnerText))
 							{
 								RaiseOnDeleteBuddy(this, item.Attributes["jid"].InnerText);
 								BuddyList.Remove(item.Attributes["jid"].InnerText);
 								continue;
 							}
-							string subscription = item.Attributes["subscription"].InnerText;
 							if (subscription != "both" && subscription != "to" && subscription != "from" && subscription != "none")
 							{
 								continue;
@@ -531,7 +534,7 @@ namespace Synoren.IM.Jabber
 							}
 							buddy = new JabberBuddy();
 							buddy.Account = item.Attributes["jid"].InnerText;
-							buddy.Subscribe = item.Attributes["subscription"].InnerText != "none";
+							buddy.Subscribe = subscription != "none";
 							XmlNode group = FindNodeFirstByName(item, "group");
 							if (group != null)
 							{
@@ -669,8 +672,9 @@ namespace Synoren.IM.Jabber
 		/// <param name="socketBufferSize">socketBufferSize</param>
 		protected override void socketOnDataReceive(object sender, byte[] socketBuffer, int socketBufferSize)
 		{
-			string xml_string = Encoding.UTF8.GetString(socketBuffer, 0, socketBufferSize);
-			byte[] bytej = Encoding.UTF8.GetBytes(xml_string);
+			// The parser takes the raw bytes, so a character split across two reads stays whole.
+			byte[] bytej = new byte[socketBufferSize];
+			Array.Copy(socketBuffer, bytej, socketBufferSize);
 			try
 			{
 				parser.Parse(bytej);

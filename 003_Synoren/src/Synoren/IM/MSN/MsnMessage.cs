@@ -121,7 +121,7 @@ namespace Synoren.IM.MSN
 		{
 			get
 			{
-				return Message.Substring(Message.IndexOf(@";"));
+				return Message.Substring(Math.Max(0, Message.IndexOf(@";")));
 			}
 		}
 
@@ -230,49 +230,50 @@ namespace Synoren.IM.MSN
 
 			StringBuilder msg = new StringBuilder(512);
 			msg.Append(Header);
-			msg.Append(@"\r\n");
+			msg.Append("\r\n");
 			msg.Append(@"Sender: ");
 			msg.Append(Sender);
 
-			msg.Append(@"\r\n");
+			msg.Append("\r\n");
 			msg.Append(@"Recipient: ");
 			msg.Append(Recipient);
 
-			msg.Append(@"\r\n");
+			msg.Append("\r\n");
 			msg.Append(@"Message: ");
 			msg.Append(Message);
 
-			msg.Append(@"\r\n");
+			msg.Append("\r\n");
 			msg.Append(@"Sequence: ");
 			msg.Append(Sequence.ToString(CultureInfo.InvariantCulture));
 
-			msg.Append(@"\r\n");
+			msg.Append("\r\n");
 			msg.Append(@"Subject: ");
 			msg.Append(Subject);
 
-			msg.Append(@"\r\n");
+			msg.Append("\r\n");
 			msg.Append(@"Content-Length: ");
 			msg.Append(ContentLength.ToString(CultureInfo.InvariantCulture));
 
-			msg.Append(@"\r\n");
+			msg.Append("\r\n");
 			msg.Append(@"Nickname: ");
 			msg.Append(Nickname);
 
-			msg.Append(@"\r\n");
+			msg.Append("\r\n");
 			msg.Append(@"Body-Length: ");
 			msg_body_byte_count = code_page.GetByteCount(this.Payload) + 1;
 			msg.Append(msg_body_byte_count.ToString(CultureInfo.InvariantCulture));
 
-			msg.Append(@"\r\n");
-			msg.Append(@"\r\n");
-			msg.Append(Payload);
-
 			foreach (string header in Headers.Keys)
 			{
-				msg.Append(header)
+				msg.Append("\r\n")
+					.Append(header)
 					.Append(@": ")
 					.Append(Headers[header]);
 			}
+
+			msg.Append("\r\n");
+			msg.Append("\r\n");
+			msg.Append(Payload);
 
 			byte[] msg_bytes = code_page.GetBytes(msg.ToString());
 			ret_bytes = new byte[msg_bytes.Length+1];
@@ -296,7 +297,7 @@ namespace Synoren.IM.MSN
 
 			Headers.Clear();
 
-			string[] msg_headers = ProtocolUtilities.SplitString(System.Text.Encoding.ASCII.GetString(raw_message_data, 0, raw_message_data.Length),@"\r\n",true);
+			string[] msg_headers = ProtocolUtilities.SplitString(code_page.GetString(raw_message_data, 0, raw_message_data.Length),"\r\n",true);
 			Header = msg_headers[0];
 			string msg_header_line;
 			for(int i = 0;i<msg_headers.Length;i++)
@@ -352,7 +353,7 @@ namespace Synoren.IM.MSN
 				Payload = "";
 			}
 			byte[] tbin = Serialize();
-			return "<Message Content=\""+System.Text.Encoding.UTF8.GetString(tbin, 0, tbin.Length)+"\" />";
+			return "<Message Content=\""+System.Security.SecurityElement.Escape(System.Text.Encoding.UTF8.GetString(tbin, 0, tbin.Length - 1))+"\" />";
 		}
 	}
 }
