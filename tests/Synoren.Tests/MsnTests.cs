@@ -120,7 +120,7 @@ namespace Synoren.Tests
                 MSNBuddy bob = (MSNBuddy)client.BuddyList["bob@example.com"];
                 string psm = "<Data><PSM>at%20work</PSM><CurrentMedia></CurrentMedia></Data>";
                 byte[] all = Encoding.UTF8.GetBytes("NLN BSY 1:bob@example.com Bob 0\r\nUBX 1:bob@example.com " + psm.Length + "\r\n" + psm + "FLN 1:bob@example.com\r\n");
-                foreach (int[] part in new[] { new[] { 0, 12 }, new[] { 12, 40 }, new[] { 52, 30 }, new[] { 82, all.Length - 82 } })
+                foreach (int[] part in new[] { new[] { 0, 2 }, new[] { 2, 10 }, new[] { 12, 40 }, new[] { 52, 30 }, new[] { 82, all.Length - 82 } })
                 {
                     notification.Send(all.Skip(part[0]).Take(part[1]).ToArray());
                     System.Threading.Thread.Sleep(100);
@@ -183,6 +183,23 @@ namespace Synoren.Tests
         }
 
         [Fact]
+        public void AcceptedAddRequestSharesTheProfile()
+        {
+            ConcurrentQueue<string> actions = new ConcurrentQueue<string>();
+            using (HttpPeer service = new HttpPeer((context, body) => { actions.Enqueue(context.Request.Headers["SOAPAction"]); return "<r/>"; }))
+            using (TcpPeer notification = new TcpPeer())
+            {
+                service.Route("https://omega.contacts.msn.com");
+                MSNClient client = Connected(notification);
+                client.OnBuddyAddYouRequest += (object s, string buddy, ref bool accept) => events.Enqueue("request " + buddy);
+                string data = "<Data><PUID name='p1'/><sender-info Name='carol@example.com'/></Data>";
+                notification.Send("ADL N " + data.Length + "\r\n" + data);
+                WaitEvent("request carol@example.com-p1");
+                Waiter.Until(() => actions.Contains("ShareProfile"), "ShareProfile request");
+            }
+        }
+
+        [Fact]
         public void SwitchboardSessionRunsAgainstItsServer()
         {
             using (TcpPeer notification = new TcpPeer())
@@ -220,7 +237,10 @@ namespace Synoren.Tests
                 Assert.Contains("Content-Type: text/x-msmsgscontrol\r\n", headers);
                 Assert.Contains("TypingUser: me@example.com\r\n", headers);
                 session.Invite("carol@example.com");
-                switchboard.WaitFor("Invitation-Cookie: carol@example.com\r\n");
+                string invite = switchboard.WaitFor("Invitation-Cookie: carol@example.com\r\n");
+                invite = invite.Substring(invite.IndexOf("MSG "));
+                int headEnd = invite.IndexOf("\r\n");
+                Assert.Equal(invite.Length - headEnd - 2, int.Parse(invite.Substring(0, headEnd).Split(' ')[3]));
 
                 // Once the buddy is in, the queued text goes out through the trial limit, which
                 // stays in force and is reported.

@@ -89,6 +89,14 @@ namespace Synoren.Tests
         }
 
         [Fact]
+        public void NamespacesComeFromTheDocumentElement()
+        {
+            System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+            doc.LoadXml("<?xml version='1.0'?><!-- reply --><a xmlns:s='urn:s'><s:b/></a>");
+            Assert.NotNull(doc.SelectSingleNode("//s:b", ProtocolUtilities.AddXmlNamespaces(doc)));
+        }
+
+        [Fact]
         public void SerialPatternIsLowercaseGroups()
         {
             Assert.True(ProtocolUtilities.MatchesPattern("abc12-de345-fg678-hi901"));

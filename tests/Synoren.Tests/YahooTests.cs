@@ -125,8 +125,11 @@ namespace Synoren.Tests
                 client.ChangeStatus(12, "");
                 Assert.Equal(197, ReadFrame(server).Service);
                 client.ChangeStatus(0, "back");
-                Assert.Equal(197, ReadFrame(server).Service);
-                Assert.Equal(198, ReadFrame(server).Service);
+                Frame leave = ReadFrame(server);
+                Assert.Equal(197, leave.Service);
+                frame = ReadFrame(server);
+                Assert.Equal(198, frame.Service);
+                Assert.DoesNotContain(leave.Payload, frame.Payload);
                 Assert.Equal(3, events.Count(e => e == "own status"));
 
                 client.AddBuddy("Friends", "bob", "please add me");

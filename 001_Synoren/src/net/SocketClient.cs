@@ -25,7 +25,7 @@ public class SocketClient
 	}
 	public void Connect(IPEndPoint endPoint)
 	{
-		if(Sock != null && Sock.Connected)
+		if(Sock != null)
 			{
 				Sock.Close();
 			}
@@ -34,12 +34,12 @@ public class SocketClient
 			{
 				try
 					{
-						Sock.EndConnect(ar);
+						((Socket)ar.AsyncState).EndConnect(ar);
 						if(Connected != null)
 							{
 								Connected(this);
 							}
-						StartReceive(Sock);
+						StartReceive((Socket)ar.AsyncState);
 					}
 				catch(SocketException e)
 					{

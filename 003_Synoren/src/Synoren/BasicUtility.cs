@@ -58,7 +58,7 @@ namespace Synoren
 
       ms.Read(tmpBytes, 0, 2);
       Array.Reverse(tmpBytes);
-      int len = BitConverter.ToInt16(tmpBytes, 0);
+      int len = BitConverter.ToUInt16(tmpBytes, 0);
 
       // The value is exactly len bytes long. The stream is left just past it, ready for the next
       // record.
@@ -457,13 +457,13 @@ namespace Synoren
       return sBuilder.ToString();
     }
     /// <summary>
-    /// Only xmlns-prefixed attributes on the document's first child node are registered. Default
+    /// Only xmlns-prefixed attributes on the document element are registered. Default
     /// namespaces declared without a prefix, and those declared on deeper elements, are not added.
     /// </summary>
     public static XmlNamespaceManager AddXmlNamespaces(XmlDocument xmlDoc)
     {
       XmlNamespaceManager ns = new XmlNamespaceManager(xmlDoc.NameTable);
-      foreach (XmlAttribute attr in xmlDoc.SelectSingleNode("node()").Attributes)
+      foreach (XmlAttribute attr in xmlDoc.DocumentElement.Attributes)
       {
         if (attr.Prefix == "xmlns")
           ns.AddNamespace(attr.LocalName, attr.Value);

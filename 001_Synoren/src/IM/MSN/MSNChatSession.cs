@@ -111,6 +111,7 @@ namespace Synoren.IM.MSN {
 		/// </summary>
 		/// <param name="message">The message.</param>
 		public void SendMessage(TextMessage message) {
+			this._lastTransactionTime = DateTime.Now;
 			message.Text = HTMLCoding.Decode(message.Text);
 			MSNCommand bin = new MSNCommand();
 			bin.TransactionId = this._idGeneratorInt++;
@@ -229,6 +230,7 @@ namespace Synoren.IM.MSN {
 		private void ProcessRecevied(object socketStatus, byte[] buffer, int bufferLength) {
 			MSNCommand cmd = null;
 			byte[] myBuffer = null;
+			this._lastTransactionTime = DateTime.Now;
 			string strCmd = Encoding.UTF8.GetString(buffer,0,bufferLength).Trim('\0');
 			if(strCmd.IndexOf(Alphabet.CRNL)>=0)
 			{

@@ -41,7 +41,7 @@ namespace Synoren.net
 		/// <param name="endpoint"></param>
 		public void Connect ( IPEndPoint endpoint )
 		{
-			if ( m_Socket != null && m_Socket.Connected )
+			if ( m_Socket != null )
 			{
 				m_Socket.Close();
 			}
@@ -94,7 +94,8 @@ namespace Synoren.net
 		{
 			try
 			{
-				m_Socket.EndConnect( ar );
+				Socket socket = (Socket)ar.AsyncState;
+				socket.EndConnect( ar );
 
 				if ( OnConnected != null )
 				{
@@ -103,7 +104,7 @@ namespace Synoren.net
 					OnConnected( this );
 				}
 
-				Read( m_Socket );
+				Read( socket );
 			}
 			catch ( Exception ex )
 			{

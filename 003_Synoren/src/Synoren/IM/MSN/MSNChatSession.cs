@@ -41,11 +41,11 @@ namespace Synoren.IM.MSN
 			get
 			{
 				TimeSpan ts = DateTime.Now - this.MarkOfIdle;
-				if ((ts.Minutes*60+ts.Seconds >= MAX_IDLE_SECONDS) && (this.buddyConnection != null))
+				if ((ts.TotalSeconds >= MAX_IDLE_SECONDS) && (this.buddyConnection != null))
 				{
 					this.buddyConnection.Disconnect();
 				}
-				return (ts.Minutes*60+ts.Seconds >= MAX_IDLE_SECONDS);
+				return (ts.TotalSeconds >= MAX_IDLE_SECONDS);
 			}
 		}
 		public object Tag;
@@ -62,6 +62,7 @@ namespace Synoren.IM.MSN
 		}
 		public void SendMessage(TextMessage message)
 		{
+			this.MarkOfIdle = DateTime.Now;
 			message.Text = ProtocolUtilities.TruncateMessage( message.Text );
 			Packet cc = new Packet();
 			cc.transactionId = this.transactionId++;
@@ -122,7 +123,8 @@ namespace Synoren.IM.MSN
 		{
 			if (this.Started == true)
 			{
-				this.buddyConnection.Send("MSG " + this.transactionId++ + " N " + "32" + "\r\n" + "MIME-Version: 1.0\r\nContent-Type: text/x-msmsgsinvite; charset=UTF-8\r\n\r\nInvitation-Command: INVITE\r\nInvitation-Cookie: " + buddy + "\r\n");
+				string invitation = "MIME-Version: 1.0\r\nContent-Type: text/x-msmsgsinvite; charset=UTF-8\r\n\r\nInvitation-Command: INVITE\r\nInvitation-Cookie: " + buddy + "\r\n";
+				this.buddyConnection.Send("MSG " + this.transactionId++ + " N " + Encoding.UTF8.GetByteCount(invitation) + "\r\n" + invitation);
 			}
 		}
 		private void OnBuddyConnectionOnSocketConnect(object sender)
@@ -146,6 +148,7 @@ namespace Synoren.IM.MSN
 		}
 		private void OnBuddyConnectionOnSocketDataAvailable(object sender, byte[] data, int dataLength)
 		{
+			this.MarkOfIdle = DateTime.Now;
 			string dataAsString = Encoding.UTF8.GetString(data, 0, dataLength);
 			dataAsString = dataAsString.Trim(new char[]{(char)0x00});
 

@@ -123,7 +123,7 @@ namespace Synoren.IM.MSN
 			}
 
 			#region added buddy
-			if (pAction == Resources.StringTable.GetString("", 1216269229) && oXmlContactList != null && oXmlContactList.Count > 0)
+			if (pAction == Resources.StringTable.GetString("", 1216269229) && oXmlContactList != null && oXmlContactList.Count > 0 && oAddedBuddy != null)
 			{
 				string[] strParts = oAddedBuddy.Email.Split('@');
 

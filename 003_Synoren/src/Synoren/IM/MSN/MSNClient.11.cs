@@ -31,8 +31,8 @@ namespace Synoren.IM.MSN
                     request.ContentLength = data.Length ;
                     request.UserAgent = "MSN Messenger Service 32-bit";
                     request.KeepAlive = true;
-                    request.Headers.Add("AUTHORIZATION: " + command);
-                    request.Headers.Add("SOAPAction: " + oimPayload );
+                    request.Headers.Add("AUTHORIZATION: " + oimPayload);
+                    request.Headers.Add("SOAPAction: " + command );
                     request.ContentType = "text/xml; charset=\"utf-8\"";
                     request.Accept = "text/*";
                     requestStream = request.GetRequestStream();

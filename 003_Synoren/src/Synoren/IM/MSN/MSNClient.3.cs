@@ -49,9 +49,10 @@ namespace Synoren.IM.MSN
 
                 IPEndPoint EndPoint = null;
 
-                // Names containing ".com" are resolved through DNS and the first address is used.
-                // Anything else must be a literal IP, or IPAddress.Parse throws.
-                if (Host.IndexOf(".com") >= 0)
+                // A literal IP is used as it is; a host name is resolved through DNS and the first
+                // address is used.
+                IPAddress address;
+                if (!IPAddress.TryParse(Host, out address))
                 {
                     IPHostEntry hostEnts;
 
@@ -60,7 +61,7 @@ namespace Synoren.IM.MSN
                 }
                 else
                 {
-                    EndPoint = new IPEndPoint(IPAddress.Parse(Host), Convert.ToInt32(Port));
+                    EndPoint = new IPEndPoint(address, Convert.ToInt32(Port));
                 }
 
                 this.socket.Connect(EndPoint);
@@ -87,14 +88,14 @@ namespace Synoren.IM.MSN
 
                 // The session is given to the first entry the Hashtable yields. That order is not
                 // insertion order, so which waiting buddy receives it is not fixed.
-                IDictionaryEnumerator buddies = this.chatSessionsByBuddy.GetEnumerator();
-                buddies.Reset();
-                buddies.MoveNext();
-
-                session.ChatPartner = buddies.Key.ToString();
-
                 lock (this.chatSessionsByBuddy)
                 {
+                    IDictionaryEnumerator buddies = this.chatSessionsByBuddy.GetEnumerator();
+                    buddies.Reset();
+                    buddies.MoveNext();
+
+                    session.ChatPartner = buddies.Key.ToString();
+
                     this.chatSessionsByBuddy.Remove(buddies.Key);
                 }
 
@@ -115,9 +116,9 @@ namespace Synoren.IM.MSN
             {
                 string body = "<PrivateEndpointData><EpName>" + AdaptersInfo.GetFirstAdapterName() + "</EpName><Idle>false</Idle><ClientType>1</ClientType><State>" + StatusToCode(this.Status) + "</State></PrivateEndpointData>";
 
-                // The length field counts the characters of body, and the transaction id goes up
+                // The length field counts the UTF-8 bytes of body, and the transaction id goes up
                 // once per command sent.
-                this.socket.Send("UUX " + (this.transactionId++) + " " + body.Length + "\r\n" + body);
+                this.socket.Send("UUX " + (this.transactionId++) + " " + Encoding.UTF8.GetByteCount(body) + "\r\n" + body);
 
                 this.LoadProfile();
 

@@ -36,7 +36,8 @@ namespace Synoren.IM.MSN
 
 		private void SendSharingUpdate(string inviterMail,string inviterGUID)
 		{
-			RequestXml("https://omega.contacts.msn.com/abservice/SharingService.asmx", "ShareProfile", "<ShareProfile xmlns=\"http://www.msn.com/webservices/AddressBook\" >" +
+			RequestXml("https://omega.contacts.msn.com/abservice/SharingService.asmx", "ShareProfile", "<ABAuthHeader xmlns=\"http://www.msn.com/webservices/AddressBook\"><TicketToken>" + AuthTicket + "</TicketToken></ABAuthHeader>" +
+				"<ShareProfile xmlns=\"http://www.msn.com/webservices/AddressBook\" >" +
 				"<abHandle><ABId>00000000-0000-0000-0000-000000000000</ABId><Type>Initial</Type></abHandle>" +
 				"<invitation><User><UserTypeAndId>Membership/" + inviterGUID + "</UserTypeAndId><Email>" + inviterMail + "</Email><CID>0</CID>" +
 				"<MembershipId>0</MembershipId><Type>Invited</Type><State>WaitingResponse</State><SecureToken>dummyst</SecureToken></User></invitation>" +

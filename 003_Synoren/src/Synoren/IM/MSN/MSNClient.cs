@@ -569,7 +569,7 @@ namespace Synoren.IM.MSN
             {
                 responseStr = responseStr + pendingInput;
             }
-            string responseHeaderStr = responseStr.Substring(0, 3);
+            string responseHeaderStr = responseStr.Substring(0, Math.Min(3, responseStr.Length));
             // A reply whose three-character header passes the validator but contains no line break
             // is reported as an error and not parsed.
             if (buddyValidator.Validate(responseHeaderStr) && responseStr.IndexOf("\r\n") < 0)

@@ -85,7 +85,7 @@ namespace Synoren.IM.Yahoo
 	    
 		public bool TryRead(MemoryStream ins) 
 		{
-			if((ins.Length - ins.Position) > 4) 
+			if((ins.Length - ins.Position) >= 20) 
 			{
 				byte[] magic = new byte[4];
 				ins.Read(magic, 0, 4);

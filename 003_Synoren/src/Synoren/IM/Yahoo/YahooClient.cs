@@ -274,6 +274,7 @@ namespace Synoren.IM.Yahoo
 					pair.Payload=System.Text.Encoding.Default.GetBytes(Resources.StringTable.Decrypt("oaca", 2109080029));
 					Frame.Entries.Add(pair);
 					socket.Send(Frame.ToBytes());
+					Frame.Entries.Clear();
 				}
 				Frame.Flags=198;
 				Frame.Timestamp=0;
@@ -395,6 +396,7 @@ namespace Synoren.IM.Yahoo
 			wr=(HttpWebResponse)hr.GetResponse();
 			StreamReader sr = new StreamReader(wr.GetResponseStream(), System.Text.Encoding.UTF8);
 			string sUrl = sr.ReadToEnd();
+			wr.Close();
 			string[] sArr = sUrl.Split(new char[] {'\r', '\n'});
 			string sSearch="CS_IP_ADDRESS=";
 			for (int i=0; i < sArr.Length; i++ ) {
@@ -570,6 +572,10 @@ namespace Synoren.IM.Yahoo
 			if (!GroupList.ContainsKey(groupName))
 			{
 				RaiseAddGroup(this, groupName);
+			}
+			if (BuddyList.ContainsKey(Nickname))
+			{
+				return;
 			}
 			YahooBuddy yb = new YahooBuddy();
 			yb.Account = Nickname;
@@ -901,7 +907,8 @@ namespace Synoren.IM.Yahoo
 					YahooBuddy yb = new YahooBuddy();
 					yb.Group = GroupName;
 					yb.Account = System.Text.Encoding.Default.GetString(p.Payload, 0, p.Payload.Length);
-					BuddyList.Add(yb.Account, yb);
+					if (!BuddyList.ContainsKey(yb.Account))
+						BuddyList.Add(yb.Account, yb);
 				}
 			}
 
