@@ -596,11 +596,11 @@ namespace Synoren
         /// <returns></returns>
         public static string XmlDecode(string s)
         {
-            string r = s.Replace("&amp;", "&");
-            r = r.Replace("&lt;", "<");
+            string r = s.Replace("&lt;", "<");
             r = r.Replace("&gt;", ">");
             r = r.Replace("&apos;", "'");
             r = r.Replace("&quot;", "\"");
+            r = r.Replace("&amp;", "&");
             return r;
         }
 

@@ -1,5 +1,7 @@
 using System.IO;
+using System.Web;
 using Synoren.IM.ICQ;
+using Synoren.Utility;
 using Xunit;
 
 namespace Synoren.Tests
@@ -63,6 +65,31 @@ namespace Synoren.Tests
             snac.Payload.Write(new byte[] { 0x00, 0x05, 0x00, 0x09, 0x41 }, 0, 5);
             snac.Payload.Position = 0;
             Assert.Null(snac.ReadTlv());
+        }
+
+        [Fact]
+        public void IcqSignInSendsItsSignatureUrlEncoded()
+        {
+            string sessionQuery = null;
+            using (HttpPeer icq = new HttpPeer((context, body) =>
+            {
+                if (context.Request.Url.AbsolutePath == "/auth/clientLogin")
+                    return "<response xmlns='https://api.login.aol.com'><statusCode>200</statusCode><data><token><a>token+1</a></token>" +
+                           "<hostTime>1300000000</hostTime><sessionSecret>secret/2</sessionSecret></data></response>";
+                sessionQuery = context.Request.RawUrl;
+                return "<response xmlns='http://developer.aim.com/xsd/aim.xsd'><statusCode>200</statusCode><data>" +
+                       "<host>127.0.0.1</host><port>5190</port><cookie>c00kie</cookie></data></response>";
+            }))
+            {
+                icq.Route("https://api.login.icq.net");
+                icq.Route("https://api.icq.net");
+                string[] result = IcqAuthenticator.SignIn("123456", "pass");
+                Assert.Equal(new[] { "INIT", "127.0.0.1", "5190", "c00kie" }, result);
+                // A SHA-256 signature is 44 base64 characters and ends in '='.
+                string signature = sessionQuery.Substring(sessionQuery.IndexOf("&sig_sha256=") + 12);
+                Assert.DoesNotContain("=", signature);
+                Assert.Equal(32, System.Convert.FromBase64String(HttpUtility.UrlDecode(signature)).Length);
+            }
         }
     }
 }

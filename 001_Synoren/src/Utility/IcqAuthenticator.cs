@@ -80,7 +80,7 @@ namespace Synoren.Utility
                                 hmac2 = new HMACSHA256( Encoding.UTF8.GetBytes( sKey ) );
                                 string sig_sha256 = Convert.ToBase64String( hmac2.ComputeHash( Encoding.UTF8.GetBytes( sData ) ) );
 
-                                cL_URL = "https://api.icq.net/aim/startOSCARSession?" + cL_Params + "&sig_sha256=" + sig_sha256;
+                                cL_URL = "https://api.icq.net/aim/startOSCARSession?" + cL_Params + "&sig_sha256=" + Global.UrlEncode( sig_sha256, Encoding.UTF8 );
 
                                 XmlNode rtn_host = null; XmlNode rtn_port = null; XmlNode rtn_cookie = null;
 

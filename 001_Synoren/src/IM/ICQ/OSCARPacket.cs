@@ -104,7 +104,7 @@ namespace Synoren.IM.ICQ
 			//DataLength
 			ms.Read(bytes, 0, 2);
 			Array.Reverse(bytes);
-			DataLength = BitConverter.ToInt16 (bytes, 0);
+			DataLength = BitConverter.ToUInt16 (bytes, 0);
 
 			if (DataLength < 0)
 			{
