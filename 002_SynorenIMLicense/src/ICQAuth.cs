@@ -63,6 +63,7 @@ namespace Synoren.IMLicense
                     Resp = (HttpWebResponse)Req.GetResponse();
                     StreamReader Sr = new StreamReader(Resp.GetResponseStream(), Encoding.UTF8);
                     ResultStr = Sr.ReadToEnd();
+                    Resp.Close();
                     try
                     {
                         XmlDocument XmlDoc = new XmlDocument();
@@ -116,7 +117,7 @@ namespace Synoren.IMLicense
                                 hmacSha256 = new HMACSHA256(Encoding.UTF8.GetBytes(sha256));
                                 var sigSha256 = Convert.ToBase64String(hmacSha256.ComputeHash(Encoding.UTF8.GetBytes(baseString)));
 
-                                url = "https://api.icq.net/aim/startOSCARSession?" + param + "&sig_sha256=" + sigSha256;
+                                url = "https://api.icq.net/aim/startOSCARSession?" + param + "&sig_sha256=" + LicenseChecker.UrlEncodeText(sigSha256, Encoding.UTF8);
 
                                 try
                                 {
@@ -125,6 +126,7 @@ namespace Synoren.IMLicense
                                     Resp = (HttpWebResponse)Req.GetResponse();
                                     Sr = new StreamReader(Resp.GetResponseStream(), Encoding.UTF8);
                                     ResultStr = Sr.ReadToEnd();
+                                    Resp.Close();
                                     try
                                     {
                                         XmlDoc = new XmlDocument();
@@ -155,9 +157,7 @@ namespace Synoren.IMLicense
                            }
                                         }
                                         else {
-                                            // This lookup has no namespace prefix, so it matches
-                                            // only an element outside any namespace.
-                                            StatusDetailCodeStart = XmlDoc.SelectSingleNode("//statusDetailCode");
+                                            StatusDetailCodeStart = XmlDoc.SelectSingleNode("//icq:statusDetailCode", XmlNs);
                                             if (StatusDetailCodeStart == null)
                                             {
                                                 Result[1] = "startOSCARSession unknown error: " + ResultStr;
@@ -179,9 +179,7 @@ namespace Synoren.IMLicense
                             }
                         }
                         else {
-                             // Unprefixed like the lookup above, so it will not find a
-                             // statusDetailCode element in the reply's default namespace.
-                             StatusDetailCode = XmlDoc.SelectSingleNode("//statusDetailCode");
+                             StatusDetailCode = XmlDoc.SelectSingleNode("//icq:statusDetailCode", XmlNs);
 
                                  if (StatusDetailCode == null)
                                 {

@@ -79,13 +79,13 @@ namespace Synoren.IMLicense
                     HttpWebResponse Resp = (HttpWebResponse)Req.GetResponse();
                     StreamReader Sr = new StreamReader(Resp.GetResponseStream(), Encoding.UTF8);
                     string strResp = Sr.ReadToEnd();
+                    Resp.Close();
 
-                    // Everything after the first occurrence of the key, including any trailing
-                    // newline, becomes the token.
+                    // The rest of the key's line, without its line break, becomes the token.
                     int index = strResp.IndexOf("Auth=");
                     if (index >= 0)
                     {
-                        string strAuth = strResp.Substring(index + "Auth=".Length, strResp.Length - index - "Auth=".Length);
+                        string strAuth = strResp.Substring(index + "Auth=".Length, strResp.Length - index - "Auth=".Length).Split('\r', '\n')[0];
                         sbuild = new StringBuilder();
                         // The payload is a leading NUL, then the full address, a NUL, then the
                         // token, and the whole thing is base64-encoded.

@@ -115,7 +115,7 @@ namespace Synoren.Utility
                                             }
                                             else
                                             {
-                                                statusDetailCode = doc.SelectSingleNode( "//statusDetailCode" );
+                                                statusDetailCode = doc.SelectSingleNode( "//icq:statusDetailCode", nsmgr );
 
                                                 if ( statusDetailCode != null )
                                                 {
@@ -156,7 +156,7 @@ namespace Synoren.Utility
                         }
                         else
                         {
-                            statusDetailCode = doc.SelectSingleNode( "//statusDetailCode" );
+                            statusDetailCode = doc.SelectSingleNode( "//icq:statusDetailCode", nsmgr );
 
                             if ( statusDetailCode != null )
                             {
