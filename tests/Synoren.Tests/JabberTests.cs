@@ -64,6 +64,8 @@ namespace Synoren.Tests
                       "<item jid='carol@localhost' subscription='none'/></query></iq>");
             peer.WaitFor("<show>chat</show>");
             WaitEvent("login");
+            // The presence goes out before the setter stores the status.
+            Waiter.Until(() => client.Status == JabberStatus.jsOnline, "online");
             return client;
         }
 
@@ -112,7 +114,6 @@ namespace Synoren.Tests
                 Assert.False(((JabberBuddy)client.BuddyList["carol@localhost"]).Subscribe);
                 Assert.Equal("Friends", ((JabberBuddy)client.BuddyList["bob@localhost"]).Group);
                 Assert.True(client.GroupList.ContainsKey("Friends"));
-                Assert.Equal(JabberStatus.jsOnline, client.Status);
             }
         }
 
