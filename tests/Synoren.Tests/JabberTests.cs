@@ -64,8 +64,9 @@ namespace Synoren.Tests
                       "<item jid='carol@localhost' subscription='none'/></query></iq>");
             peer.WaitFor("<show>chat</show>");
             WaitEvent("login");
-            // The presence goes out before the setter stores the status.
-            Waiter.Until(() => client.Status == JabberStatus.jsOnline, "online");
+            // The presence goes out before the setter stores the status and raises its event.
+            WaitEvent("own status");
+            Assert.Equal(JabberStatus.jsOnline, client.Status);
             return client;
         }
 
@@ -132,7 +133,7 @@ namespace Synoren.Tests
                 Assert.Equal("out now", bob.StatusMessage);
                 peer.Send("<presence from='bob@localhost/home' type='unavailable'/>");
                 Waiter.Until(() => bob.Status == JabberStatus.jsOffline, "offline");
-                Assert.Equal(3, events.Count(e => e == "status bob@localhost"));
+                Waiter.Until(() => events.Count(e => e == "status bob@localhost") == 3, "three status events");
 
                 // A stranger's presence changes nothing.
                 peer.Send("<presence from='zed@localhost/x'><priority>1</priority></presence>");

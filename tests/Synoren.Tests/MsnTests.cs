@@ -107,7 +107,7 @@ namespace Synoren.Tests
                 Assert.Equal("Bobby", bob.Nickname);
                 notification.Send("FLN 1:bob@example.com\r\n");
                 Waiter.Until(() => bob.Status == MSNStatus.msnAppearOffline, "FLN");
-                Assert.Equal(3, events.Count(e => e == "status bob@example.com"));
+                Waiter.Until(() => events.Count(e => e == "status bob@example.com") == 3, "three status events");
             }
         }
 
@@ -248,7 +248,7 @@ namespace Synoren.Tests
 
                 switchboard.Send("BYE bob@example.com\r\n");
                 WaitEvent("leave bob@example.com");
-                Assert.True(session.RubbishSession);
+                Waiter.Until(() => session.RubbishSession, "the emptied session marked");
                 session.Stop();
                 WaitEvent("chat stop");
                 switchboard.WaitClosed();
