@@ -261,7 +261,6 @@ namespace Synoren.IM.Jabber
 		#region Private Method
 		private int auth_id = 1;
 		private int ID = 1;
-		private bool bTlsInited;
 		private SecureSocket secureSocket;
 		private byte[] socketBuffer;
 
@@ -322,7 +321,6 @@ namespace Synoren.IM.Jabber
 		{
 			try
 			{
-				bTlsInited = false;
 				int bytesRead = secureSocket.EndReceive(ar);
 				string xmlLine = Encoding.UTF8.GetString(socketBuffer, 0, bytesRead).Trim(new char[]{'\0'});
 
@@ -357,12 +355,8 @@ namespace Synoren.IM.Jabber
 					}
 				
 					// wait for a response from the server again
-					if(!bTlsInited)
-					{
-						bTlsInited = true;
-						secureSocket.BeginReceive(socketBuffer, 0, socketBuffer.Length,
-							SocketFlags.None, new AsyncCallback(this.OnReceive), null);
-					}
+					secureSocket.BeginReceive(socketBuffer, 0, socketBuffer.Length,
+						SocketFlags.None, new AsyncCallback(this.OnReceive), null);
 				}
 			}
 			catch
