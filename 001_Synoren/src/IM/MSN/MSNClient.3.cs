@@ -17,7 +17,7 @@ if(fromAddress == "") fromAddress = Synoren.IM.Global.getValueInStringList(lines
 if(fromAddress == "") fromAddress = Synoren.IM.Global.getValueInStringList(lines, "From: 32:");
 // The command name comes from the first header field, so a message without fields is dropped
 // before any XML work.
-if(message.x958db78efcc2c191.Count < 1) return;
+if(message.Parameters.Count < 1) return;
 System.Xml.XmlDocument document = new System.Xml.XmlDocument();
 string xml = lines[lines.Length - 1];
 // The last line of the body is parsed as XML, and a "</sep></userP" sequence is rewritten to
@@ -29,7 +29,7 @@ if(xml.IndexOf("</sep></userP") > 0) xml = xml.Replace("</sep></userP", "</sep><
 try{ document.LoadXml(xml);
 }catch{ FireOnError(this, xml); return;
 }
-string command = (string) message.x958db78efcc2c191[0];
+string command = (string) message.Parameters[0];
 if(command == "PUT") {
 // An update about this account's own address changes the client's own status, nickname, message
 // and MPOP list, and never touches BuddyList.
@@ -145,9 +145,9 @@ FireOnError(this, string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc(
 }
 
 private void HandlePresenceUpdate (NSMessage message){ 
-string email = RemoveHeaderPrefix(((string) message.x958db78efcc2c191[1]));
+string email = RemoveHeaderPrefix(((string) message.Parameters[1]));
 if(email == Account) {
-string nickname = Global.Utf8ToUnicode(((string) message.x958db78efcc2c191[2])).Replace(string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("kcdgedkgpcbh", 1768710917)), string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("info", 568255928)));
+string nickname = Global.Utf8ToUnicode(((string) message.Parameters[2])).Replace(string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("kcdgedkgpcbh", 1768710917)), string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("info", 568255928)));
 // The event fires only when the stored nickname actually differs, so a repeated identical value
 // raises nothing.
 if(nickname != authToken) {
@@ -157,14 +157,14 @@ RaiseNicknameChanged(this, new System.EventArgs());
 }
 if(!BuddyList.ContainsKey(email)) return;
 MSNBuddy buddy = (MSNBuddy) BuddyList[email];
-buddy.Nickname = Global.UrlDecode(((string) message.x958db78efcc2c191[2]), System.Text.Encoding.UTF8);
-buddy.Status = StringtoMSNStatus(((string) message.x958db78efcc2c191[0]));
+buddy.Nickname = Global.UrlDecode(((string) message.Parameters[2]), System.Text.Encoding.UTF8);
+buddy.Status = StringtoMSNStatus(((string) message.Parameters[0]));
 RaiseBuddyStatusChanged(this, buddy.Email);
 // Fewer than five fields means there is no object string, and the stored MSNObjectStr is kept.
-if(message.x958db78efcc2c191.Count < 5) return;
+if(message.Parameters.Count < 5) return;
 // The old value is read before MSNObjectStr is overwritten, so the two can be compared afterwards.
 string oldValue = Global.GetValueByKey(buddy.MSNObjectStr, string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("ilkdkkbeakienipenjgfdjnffheg", 409811557)), string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("opip", 1054734556)));
-buddy.MSNObjectStr = Global.UrlDecode(((string) message.x958db78efcc2c191[4]), System.Text.Encoding.UTF8);
+buddy.MSNObjectStr = Global.UrlDecode(((string) message.Parameters[4]), System.Text.Encoding.UTF8);
 string newValue = Global.GetValueByKey(buddy.MSNObjectStr, string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("eocmgnjmmmanjlhnjmonplfobkmo", 1985790609)), string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("objl", 2055321852)));
 // The avatar notice is raised only when ShowBuddyAvatar is set and the extracted value has
 // changed.
@@ -172,19 +172,19 @@ if(ShowBuddyAvatar && oldValue != newValue) NotifyAvatarChanged(buddy.Email);
 }
 
 private void HandleBuddyStatusChange (NSMessage message){ 
-string email = RemoveHeaderPrefix(((string) message.x958db78efcc2c191[1]));
+string email = RemoveHeaderPrefix(((string) message.Parameters[1]));
 if(!BuddyList.ContainsKey(email)) return;
 MSNBuddy buddy = (MSNBuddy) BuddyList[email];
-buddy.Nickname = Global.UrlDecode(((string) message.x958db78efcc2c191[3]), System.Text.Encoding.UTF8);
-buddy.Status = StringtoMSNStatus(((string) message.x958db78efcc2c191[0]));
+buddy.Nickname = Global.UrlDecode(((string) message.Parameters[3]), System.Text.Encoding.UTF8);
+buddy.Status = StringtoMSNStatus(((string) message.Parameters[0]));
 RaiseBuddyStatusChanged(this, buddy.Email);
 // Fields 4 and 5 are needed below; with fewer than six fields, only the nickname and status are
 // updated.
-if(message.x958db78efcc2c191.Count < 6) return;
-if(((string) message.x958db78efcc2c191[4]).IndexOf(string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("aadi", 481329862))) < 0) return;
-System.Convert.ToInt64(Global.GetValueByKey(((string) message.x958db78efcc2c191[4]), "", string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("hjnl", 589479261))));
+if(message.Parameters.Count < 6) return;
+if(((string) message.Parameters[4]).IndexOf(string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("aadi", 481329862))) < 0) return;
+System.Convert.ToInt64(Global.GetValueByKey(((string) message.Parameters[4]), "", string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("hjnl", 589479261))));
 string oldValue = Global.GetValueByKey(buddy.MSNObjectStr, string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("jkgjljnjbjekohlkoicleijlggam", 538416726)), string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("ciaj", 568627296)));
-buddy.MSNObjectStr = Global.UrlDecode(((string) message.x958db78efcc2c191[5]), System.Text.Encoding.UTF8);
+buddy.MSNObjectStr = Global.UrlDecode(((string) message.Parameters[5]), System.Text.Encoding.UTF8);
 if(ShowBuddyAvatar && oldValue != Global.GetValueByKey(buddy.MSNObjectStr, string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("imdpklkpalbanjiankpadkgbfinb", 1136391029)), string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("ihpi", 1461620566))))
 NotifyAvatarChanged(buddy.Email);
 }
@@ -197,7 +197,7 @@ private void NotifyAvatarChanged (string email){
  }
 
 private void HandleBuddyOffline (NSMessage message){ 
-string email = RemoveHeaderPrefix(((string) message.x958db78efcc2c191[0]));
+string email = RemoveHeaderPrefix(((string) message.Parameters[0]));
 if(!BuddyList.ContainsKey(email)) return;
 MSNBuddy buddy = (MSNBuddy) BuddyList[email];
 buddy.Status = MSNStatus.msnAppearOffline;
@@ -205,7 +205,7 @@ RaiseBuddyStatusChanged(this, buddy.Email);
 }
 
 private void HandleChallenge (NSMessage message){ 
-string response = MSNP15.CreateChallengeResponse(string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("dknidkejikljjkckbjjkmgalmhhloiolkjfmbimmbhdnphknihbonfioaipofigp", 1817677146)), string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("polnoocoiojoknapdmhpbmopolfadmmaomdbhnkblmbcdnicolpcmjgdgkndkkee", 586013599)), ((string) message.x958db78efcc2c191[1]));
+string response = MSNP15.CreateChallengeResponse(string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("dknidkejikljjkckbjjkmgalmhhloiolkjfmbimmbhdnphknihbonfioaipofigp", 1817677146)), string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("polnoocoiojoknapdmhpbmopolfadmmaomdbhnkblmbcdnicolpcmjgdgkndkkee", 586013599)), ((string) message.Parameters[1]));
 object[] parts = new object[4];
 parts[0] = string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("clloalcpeljpihaa", 1054993249));
 // The transaction id is used and then incremented, so each command sent gets a new id.
@@ -215,6 +215,6 @@ parts[3] = response;
 // The parts are joined with no separators, so any spacing and line endings must already be inside
 // the constant pieces.
 string commandText = string.Concat(parts);
-socket.x2de48dbd5ff873e9(commandText);
+socket.Send(commandText);
 } }
 }

@@ -99,7 +99,7 @@ namespace Synoren.IM.MSN
 			messageParts[4] = "\r\n";
 			messageParts[5] = payload;
 			string message = string.Concat(messageParts);
-			socket.x2de48dbd5ff873e9(message);
+			socket.Send(message);
 		}
 
 		public void SendAddressBookABContactAdd(string email)

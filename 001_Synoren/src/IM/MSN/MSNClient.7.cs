@@ -120,7 +120,7 @@ namespace Synoren.IM.MSN {
                                 if (this.buddyAddYouRequestHandler != null)
                                     this.buddyAddYouRequestHandler(this, handle, ref handled);
                                 if (handled)
-                                    x57d3e5032f2dfe78(handle);
+                                    AddBuddy(handle);
                             }
                         }
                     }

@@ -6,7 +6,7 @@ using System.Xml.XPath;
 namespace jabber.protocol.Sorting {
 	public class ItemComparer : Comparer<NamedItem> {
 		public override int Compare(NamedItem x, NamedItem y) {
-			return String.Compare(x.xc5c27b56ab77e92e, y.xc5c27b56ab77e92e);
+			return String.Compare(x.Name, y.Name);
 		}
 	}
 }
