@@ -178,11 +178,11 @@ namespace Synoren
         /// <summary>
         /// These are FLAP channel numbers, used in the frame header of each packet.
         /// </summary>
-        public const int FLAP_TYPE_SIGNON = (int)1;
-        public const int FLAP_TYPE_DATA = (int)2;
-        public const int FLAP_TYPE_ERROR = (int)3;
-        public const int FLAP_TYPE_SIGNOFF = (int)4;
-        public const int FLAP_TYPE_KEEPALIVE = (int)5;
+        public const int FLAP_TYPE_SIGNON = 1;
+        public const int FLAP_TYPE_DATA = 2;
+        public const int FLAP_TYPE_ERROR = 3;
+        public const int FLAP_TYPE_SIGNOFF = 4;
+        public const int FLAP_TYPE_KEEPALIVE = 5;
         public const string MSNClientAbility = "2751496224:169008";
 
         public const string MSNP15PRODUCTID = "YOUR_MSNP15_PRODUCT_ID";

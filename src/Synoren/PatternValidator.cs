@@ -8,18 +8,18 @@ namespace Synoren
         public static void Run()
         {
             PatternValidator test = new PatternValidator();
-            string str;
+            string input;
 
             Console.Write("Enter Test String: ");
-            str = Console.ReadLine();
+            input = Console.ReadLine();
 
-            if (!test.IsNotMatchingPatternB(str))  
+            if (!test.IsNotEmailAddress(input))  
             {
-                Console.WriteLine("{0} is valid email address.", str);
+                Console.WriteLine("{0} is valid email address.", input);
                 return;
             }
 
-            Console.WriteLine("{0} is not valid email address.", str);
+            Console.WriteLine("{0} is not valid email address.", input);
         }
 
         public bool MatchesSecondIfFirstAbsent(string strToValidate)
@@ -80,11 +80,11 @@ namespace Synoren
                 objCombinedPattern.IsMatch(strToValidate);
         }
 
-        public bool IsNotMatchingPatternB(string strToValidate)
+        public bool IsNotEmailAddress(string strToValidate)
         {
-            Regex objEmailPattern = new Regex(@"^([A-Za-z0-9 _\-\.])+\@([A-Za-z0-9 _\-\.])+\.([A-Za-z]{2,15})$");
+            Regex emailPattern = new Regex(@"^([A-Za-z0-9 _\-\.])+\@([A-Za-z0-9 _\-\.])+\.([A-Za-z]{2,15})$");
 
-            return !objEmailPattern.IsMatch(strToValidate);
+            return !emailPattern.IsMatch(strToValidate);
         }
 
         public bool IsNotMatchingPatternC(string strToValidate)

@@ -194,25 +194,25 @@ namespace Synoren.IM.MSN{
 
 		private void HandleIncomingIM(NSMessage mMsg){
 			if(mMsg.InnerBody==null)return;
-			string str=System.Text.Encoding.UTF8.GetString(mMsg.InnerBody,0,mMsg.InnerBody.Length);
-			string[] array1=Global.SplitString(str,"\r\n",true);
-			string from=Global.getValueInStringList(array1, "From: 1:");
+			string body=System.Text.Encoding.UTF8.GetString(mMsg.InnerBody,0,mMsg.InnerBody.Length);
+			string[] lines=Global.SplitString(body,"\r\n",true);
+			string from=Global.getValueInStringList(lines, "From: 1:");
 			int index=from.IndexOf(";epid=");
 			// Drops the ";epid=" device suffix so that messages from any device of one contact
 			// share a single sender value.
 			if(index>=0)from=from.Substring(0,index);
 			// If there is no "1:" sender, the "13:" form is tried, then the "32:" form. The first
 			// non-empty match wins.
-			if(from=="")from=Global.getValueInStringList(array1, "From: 13:");
-			if(from=="")from=Global.getValueInStringList(array1, "From: 32:");
-			string app=Global.getValueInStringList(array1, "Service-Channel: ");
-			string cmsg=Global.getValueInStringList(array1, "Message-Type: ");
-			string datacmd=Global.getValueInStringList(array1, "Content-Type: ");
+			if(from=="")from=Global.getValueInStringList(lines, "From: 13:");
+			if(from=="")from=Global.getValueInStringList(lines, "From: 32:");
+			string app=Global.getValueInStringList(lines, "Service-Channel: ");
+			string cmsg=Global.getValueInStringList(lines, "Message-Type: ");
+			string datacmd=Global.getValueInStringList(lines, "Content-Type: ");
 			if(cmsg=="Data" && datacmd==ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("eaalabhlnaolgafmaammhpcncpjncaboephohpoodpfpblmphpdajkkagobbjoibbopbnngcaoncbnedjnldencedjjeomaf",587771811))return;
 			// Only plain text messages reach the events. Other message types stop here.
 			if(cmsg!="Text")return;
-			index=str.IndexOf(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("fmjoooapkohpnooplnfabomaeodbkjkbglbcmmiccnpcimgdcnnddmeecjlefhcf",667150722));
-			string contenttext=str.Substring(index,str.Length-index);
+			index=body.IndexOf(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("fmjoooapkohpnooplnfabomaeodbkjkbglbcmmiccnpcimgdcnnddmeecjlefhcf",667150722));
+			string contenttext=body.Substring(index,body.Length-index);
 			index=contenttext.IndexOf(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("ogpbiggcignccged",1061887841));
 			// Skips the four characters of the matched separator, so the text starts at the first
 			// body character.
@@ -220,7 +220,7 @@ namespace Synoren.IM.MSN{
 			// Offline messages also pass on their original arrival time and never raise the normal
 			// message event.
 			if(app=="IM/Offline"){
-				string oidate=Global.getValueInStringList(array1,"Original-Arrival-Time: ");
+				string oidate=Global.getValueInStringList(lines,"Original-Arrival-Time: ");
 				RaiseOfflineMessage(this,from,contenttext,oidate);
 				return;
 			}

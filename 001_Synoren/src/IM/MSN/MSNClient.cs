@@ -149,10 +149,10 @@ namespace Synoren.IM.MSN
         {
             if (this.Logined)
             {
-                string[] strArray = Email.Split(new char[] { '@' });
-                string value = "<ml><d n=\"" + strArray[1] + "\"><c n=\"" + strArray[0] + "\" t=\"1\"><s l=\"3\" n=\"IM\" /><s l=\"3\" n=\"PE\" /><s l=\"3\" n=\"PF\"/></c></d></ml>";
-                string str2 = "SDG " + this.transactionId++ + " " + value.Length + "\r\n" + value;
-                this.socket.SendData(str2);
+                string[] emailParts = Email.Split(new char[] { '@' });
+                string value = "<ml><d n=\"" + emailParts[1] + "\"><c n=\"" + emailParts[0] + "\" t=\"1\"><s l=\"3\" n=\"IM\" /><s l=\"3\" n=\"PE\" /><s l=\"3\" n=\"PF\"/></c></d></ml>";
+                string command = "SDG " + this.transactionId++ + " " + value.Length + "\r\n" + value;
+                this.socket.SendData(command);
                 this.SendAddressBookABContactAdd(Email);
             }
         }
@@ -161,14 +161,14 @@ namespace Synoren.IM.MSN
         {
             if (this.Logined)
             {
-                string[] strArray = email.Split(new char[] { '@' });
-                string str = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soapenc=\"http://schemas.xmlsoap.org/soap/encoding/\"><soap:Header><ABApplicationHeader xmlns=\"http://www.msn.com/webservices/AddressBook\"><ApplicationId>00000000-0000-0000-0000-000000000000</ApplicationId><IsMigration>false</IsMigration><PartnerScenario>BlockUnblock</PartnerScenario></ABApplicationHeader><ABAuthHeader xmlns=\"http://www.msn.com/webservices/AddressBook\"><ManagedGroupRequest>false</ManagedGroupRequest><TicketToken>" + this.ticketToken + "</TicketToken></ABAuthHeader></soap:Header><soap:Body><AddMember xmlns=\"http://www.msn.com/webservices/AddressBook\">\t<serviceHandle>\t\t<Id>0</Id>\t\t<Type>IMAvailability</Type>\t\t<ForeignId/>\t</serviceHandle>\t<memberships>\t\t<Membership>\t\t\t<MemberRole>Hide</MemberRole>\t\t\t<Members>\t\t\t\t<Member xsi:type=\"PassportMember\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">\t\t\t\t\t<Type>Passport</Type>\t\t\t\t\t<State>Accepted</State>\t\t\t\t\t<PassportName>" + email + "</PassportName>\t\t\t\t\t<LookedupByCID>false</LookedupByCID>\t\t\t\t\t<Notifications>\t\t\t\t\t\t<Notification>\t\t\t\t\t\t\t<Changes>&lt;NotificationData xmlns=&quot;http://schemas.microsoft.com/msn/2004/12/insitu&quot;&gt;&lt;AllAddresses&gt;&lt;PassportAddress&gt;&lt;CID&gt;12066978232812698624&lt;/CID&gt;&lt;StateAnnotations&gt;&lt;StateAnnotation&gt;&lt;Status&gt;NonTargeted&lt;/Status&gt;&lt;/StateAnnotation&gt;&lt;/StateAnnotations&gt;&lt;/PassportAddress&gt;&lt;/AllAddresses&gt;&lt;PubAddressChanges&gt;&lt;PassportAddress added=&quot;1&quot;&gt;&lt;CID&gt;12066978232812698624&lt;/CID&gt;&lt;StateAnnotations&gt;&lt;StateAnnotation&gt;&lt;Status&gt;NonTargeted&lt;/Status&gt;&lt;/StateAnnotation&gt;&lt;/StateAnnotations&gt;&lt;/PassportAddress&gt;&lt;/PubAddressChanges&gt;&lt;/NotificationData&gt;</Changes>\t\t\t\t\t\t\t<Schema>2004/12/insitu</Schema>\t\t\t\t\t\t</Notification>\t\t\t\t\t</Notifications>\t\t\t\t</Member>\t\t\t</Members>\t\t</Membership>\t</memberships></AddMember></soap:Body></soap:Envelope>";
-                XmlDocument document = this.SendXmlRequest("https://omega.contacts.msn.com/abservice/SharingService.asmx", "http://www.msn.com/webservices/AddressBook/AddMember", str);
+                string[] emailParts = email.Split(new char[] { '@' });
+                string envelope = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soapenc=\"http://schemas.xmlsoap.org/soap/encoding/\"><soap:Header><ABApplicationHeader xmlns=\"http://www.msn.com/webservices/AddressBook\"><ApplicationId>00000000-0000-0000-0000-000000000000</ApplicationId><IsMigration>false</IsMigration><PartnerScenario>BlockUnblock</PartnerScenario></ABApplicationHeader><ABAuthHeader xmlns=\"http://www.msn.com/webservices/AddressBook\"><ManagedGroupRequest>false</ManagedGroupRequest><TicketToken>" + this.ticketToken + "</TicketToken></ABAuthHeader></soap:Header><soap:Body><AddMember xmlns=\"http://www.msn.com/webservices/AddressBook\">\t<serviceHandle>\t\t<Id>0</Id>\t\t<Type>IMAvailability</Type>\t\t<ForeignId/>\t</serviceHandle>\t<memberships>\t\t<Membership>\t\t\t<MemberRole>Hide</MemberRole>\t\t\t<Members>\t\t\t\t<Member xsi:type=\"PassportMember\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">\t\t\t\t\t<Type>Passport</Type>\t\t\t\t\t<State>Accepted</State>\t\t\t\t\t<PassportName>" + email + "</PassportName>\t\t\t\t\t<LookedupByCID>false</LookedupByCID>\t\t\t\t\t<Notifications>\t\t\t\t\t\t<Notification>\t\t\t\t\t\t\t<Changes>&lt;NotificationData xmlns=&quot;http://schemas.microsoft.com/msn/2004/12/insitu&quot;&gt;&lt;AllAddresses&gt;&lt;PassportAddress&gt;&lt;CID&gt;12066978232812698624&lt;/CID&gt;&lt;StateAnnotations&gt;&lt;StateAnnotation&gt;&lt;Status&gt;NonTargeted&lt;/Status&gt;&lt;/StateAnnotation&gt;&lt;/StateAnnotations&gt;&lt;/PassportAddress&gt;&lt;/AllAddresses&gt;&lt;PubAddressChanges&gt;&lt;PassportAddress added=&quot;1&quot;&gt;&lt;CID&gt;12066978232812698624&lt;/CID&gt;&lt;StateAnnotations&gt;&lt;StateAnnotation&gt;&lt;Status&gt;NonTargeted&lt;/Status&gt;&lt;/StateAnnotation&gt;&lt;/StateAnnotations&gt;&lt;/PassportAddress&gt;&lt;/PubAddressChanges&gt;&lt;/NotificationData&gt;</Changes>\t\t\t\t\t\t\t<Schema>2004/12/insitu</Schema>\t\t\t\t\t\t</Notification>\t\t\t\t\t</Notifications>\t\t\t\t</Member>\t\t\t</Members>\t\t</Membership>\t</memberships></AddMember></soap:Body></soap:Envelope>";
+                XmlDocument document = this.SendXmlRequest("https://omega.contacts.msn.com/abservice/SharingService.asmx", "http://www.msn.com/webservices/AddressBook/AddMember", envelope);
                 if (document != null)
                 {
-                    string str3 = "<ml><d n=\"" + strArray[1] + "\"><c n=\"" + strArray[0] + "\" t=\"1\"><s l=\"64\" n=\"IM\" /></c></d></ml>";
-                    string str2 = "SDG " + this.transactionId++ + " " + str3.Length + "\r\n" + str3;
-                    this.socket.SendData(str2);
+                    string listPayload = "<ml><d n=\"" + emailParts[1] + "\"><c n=\"" + emailParts[0] + "\" t=\"1\"><s l=\"64\" n=\"IM\" /></c></d></ml>";
+                    string command = "SDG " + this.transactionId++ + " " + listPayload.Length + "\r\n" + listPayload;
+                    this.socket.SendData(command);
                     if (this.BuddyList.ContainsKey(email))
                     {
                         ((MSNBuddy) this.BuddyList[email]).Blocked = true;
@@ -215,23 +215,23 @@ namespace Synoren.IM.MSN
 
         public void SendMessage(string buddy, string message)
         {
-            string str;
+            string body;
             string content = Global.MessageCheckRegister(message);
             int length = Encoding.UTF8.GetBytes(content).Length;
             if (buddy.IndexOf("@") >= 0)
             {
-                str = "Routing: 1.0\r\nTo: 1:" + buddy + "\r\nFrom: 1:" + this.Account + ";epid=" + this.endpointId + "\r\n\r\nReliability: 1.0\r\n\r\nMessaging: 2.0\r\nMessage-Type: Text\r\nContent-Length: " + length + "\r\nContent-Type: text/plain; charset=UTF-8\r\nX-MMS-IM-Format: FN=Segoe%20UI; EF=; CO=0; CS=1; PF=0\r\n\r\n" + content;
+                body = "Routing: 1.0\r\nTo: 1:" + buddy + "\r\nFrom: 1:" + this.Account + ";epid=" + this.endpointId + "\r\n\r\nReliability: 1.0\r\n\r\nMessaging: 2.0\r\nMessage-Type: Text\r\nContent-Length: " + length + "\r\nContent-Type: text/plain; charset=UTF-8\r\nX-MMS-IM-Format: FN=Segoe%20UI; EF=; CO=0; CS=1; PF=0\r\n\r\n" + content;
             }
             else if (Global.IsInteger(buddy))
             {
-                str = "Routing: 1.0\r\nTo: 13:" + buddy + ";via=14:fb\r\nFrom: 1:" + this.Account + ";epid=" + this.endpointId + "\r\n\r\nReliability: 1.0\r\n\r\nMessaging: 2.0\r\nMessage-Type: Text\r\nContent-Length: " + length + "\r\nContent-Type: text/plain; charset=UTF-8\r\nX-MMS-IM-Format: FN=Segoe%20UI; EF=; CO=0; CS=1; PF=0\r\n\r\n" + content;
+                body = "Routing: 1.0\r\nTo: 13:" + buddy + ";via=14:fb\r\nFrom: 1:" + this.Account + ";epid=" + this.endpointId + "\r\n\r\nReliability: 1.0\r\n\r\nMessaging: 2.0\r\nMessage-Type: Text\r\nContent-Length: " + length + "\r\nContent-Type: text/plain; charset=UTF-8\r\nX-MMS-IM-Format: FN=Segoe%20UI; EF=; CO=0; CS=1; PF=0\r\n\r\n" + content;
             }
             else
             {
-                str = "Routing: 1.0\r\nTo: 1:" + buddy + "\r\nFrom: 1:" + this.Account + ";epid=" + this.endpointId + "\r\n\r\nReliability: 1.0\r\n\r\nMessaging: 2.0\r\nMessage-Type: Text\r\nContent-Length: " + length + "\r\nContent-Type: text/plain; charset=UTF-8\r\nX-MMS-IM-Format: FN=Segoe%20UI; EF=; CO=0; CS=1; PF=0\r\n\r\n" + content;
+                body = "Routing: 1.0\r\nTo: 1:" + buddy + "\r\nFrom: 1:" + this.Account + ";epid=" + this.endpointId + "\r\n\r\nReliability: 1.0\r\n\r\nMessaging: 2.0\r\nMessage-Type: Text\r\nContent-Length: " + length + "\r\nContent-Type: text/plain; charset=UTF-8\r\nX-MMS-IM-Format: FN=Segoe%20UI; EF=; CO=0; CS=1; PF=0\r\n\r\n" + content;
             }
-            byte[] bytes = Encoding.UTF8.GetBytes(str);
-            string packet = "SDG " + this.transactionId++ + " " + bytes.Length + "\r\n" + str;
+            byte[] bytes = Encoding.UTF8.GetBytes(body);
+            string packet = "SDG " + this.transactionId++ + " " + bytes.Length + "\r\n" + body;
             this.socket.SendData(Encoding.UTF8.GetBytes(packet));
             this.RaiseMessageSent(this, buddy, message);
         }
@@ -245,14 +245,14 @@ namespace Synoren.IM.MSN
         {
             if (this.Logined)
             {
-                string[] strArray = email.Split(new char[] { '@' });
-                string str = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soapenc=\"http://schemas.xmlsoap.org/soap/encoding/\">\t<soap:Header>\t\t<ABApplicationHeader xmlns=\"http://www.msn.com/webservices/AddressBook\"> \t\t\t<ApplicationId>00000000-0000-0000-0000-000000000000</ApplicationId>\t\t\t<IsMigration>false</IsMigration>\t\t\t<PartnerScenario>BlockUnblock</PartnerScenario> \t\t</ABApplicationHeader><ABAuthHeader xmlns=\"http://www.msn.com/webservices/AddressBook\">\t<ManagedGroupRequest>false</ManagedGroupRequest><TicketToken>" + this.ticketToken + "</TicketToken></ABAuthHeader>\t</soap:Header><soap:Body><DeleteMember xmlns=\"http://www.msn.com/webservices/AddressBook\">\t<serviceHandle>\t\t<Id>0</Id>\t\t<Type>IMAvailability</Type>\t\t<ForeignId/>\t</serviceHandle>\t<memberships>\t\t<Membership>\t\t\t<MemberRole>Hide</MemberRole>\t\t\t<Members>\t\t\t\t<Member xsi:type=\"PassportMember\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">\t\t\t\t\t<Type>Passport</Type>\t\t\t\t\t<State>Accepted</State>\t\t\t\t\t<PassportName>" + email + "</PassportName></Member></Members></Membership></memberships></DeleteMember></soap:Body></soap:Envelope>";
-                XmlDocument document = this.SendXmlRequest(string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("", 1805541449)), string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("", 1370384625)), str);
+                string[] emailParts = email.Split(new char[] { '@' });
+                string envelope = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:soapenc=\"http://schemas.xmlsoap.org/soap/encoding/\">\t<soap:Header>\t\t<ABApplicationHeader xmlns=\"http://www.msn.com/webservices/AddressBook\"> \t\t\t<ApplicationId>00000000-0000-0000-0000-000000000000</ApplicationId>\t\t\t<IsMigration>false</IsMigration>\t\t\t<PartnerScenario>BlockUnblock</PartnerScenario> \t\t</ABApplicationHeader><ABAuthHeader xmlns=\"http://www.msn.com/webservices/AddressBook\">\t<ManagedGroupRequest>false</ManagedGroupRequest><TicketToken>" + this.ticketToken + "</TicketToken></ABAuthHeader>\t</soap:Header><soap:Body><DeleteMember xmlns=\"http://www.msn.com/webservices/AddressBook\">\t<serviceHandle>\t\t<Id>0</Id>\t\t<Type>IMAvailability</Type>\t\t<ForeignId/>\t</serviceHandle>\t<memberships>\t\t<Membership>\t\t\t<MemberRole>Hide</MemberRole>\t\t\t<Members>\t\t\t\t<Member xsi:type=\"PassportMember\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">\t\t\t\t\t<Type>Passport</Type>\t\t\t\t\t<State>Accepted</State>\t\t\t\t\t<PassportName>" + email + "</PassportName></Member></Members></Membership></memberships></DeleteMember></soap:Body></soap:Envelope>";
+                XmlDocument document = this.SendXmlRequest(string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("", 1805541449)), string.Intern(ResourceStrings.StringDecoder._d574bb1a8f3e9cbc("", 1370384625)), envelope);
                 if (document != null)
                 {
-                    string str3 = "<ml><d n=\"" + strArray[1] + "\"><c n=\"" + strArray[0] + "\" t=\"1\"><s l=\"64\" n=\"IM\" /></c></d></ml>";
-                    string str2 = "SDG " + this.transactionId++ + " " + str3.Length + "\r\n" + str3;
-                    this.socket.SendData(str2);
+                    string listPayload = "<ml><d n=\"" + emailParts[1] + "\"><c n=\"" + emailParts[0] + "\" t=\"1\"><s l=\"64\" n=\"IM\" /></c></d></ml>";
+                    string command = "SDG " + this.transactionId++ + " " + listPayload.Length + "\r\n" + listPayload;
+                    this.socket.SendData(command);
                     if (this.BuddyList.ContainsKey(email))
                     {
                         ((MSNBuddy) this.BuddyList[email]).Blocked = false;

@@ -197,7 +197,7 @@ namespace Synoren.IM.ICQ
 			Subtype = BitConverter.ToInt16 (bytes, 0);
 
 			//flags and request id only if channel 0x02
-			if (((FlapPacket)Owner).Channel == 0x02)
+			if (((FlapPacket)Owner).Channel == Global.FLAP_TYPE_DATA)
 			{
 				ms.Read(bytes, 0, 2);
 				Array.Reverse(bytes);
