@@ -15,7 +15,6 @@ namespace Synoren.IMLicense
     public class JabberAuth
     {
         // Convert an array of bytes to a string of hex digits
-        // convert array of bytes into string
         private static string ByteArrayToHexString(byte[] ba)
         {
             StringBuilder hex = new StringBuilder();
