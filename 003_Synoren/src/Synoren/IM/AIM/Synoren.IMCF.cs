@@ -463,7 +463,7 @@ namespace Synoren.IM
 			socket.OnDisconnected = new Synoren.net.CloseHandler(socketOnDisconnect);
 			socket.OnError = new Synoren.net.ErrorHandler(socketOnError);
 			socket.OnDataReceived = new Synoren.net.DataHandler(socketOnDataReceive);
-			socket.Connect(new System.Net.IPEndPoint(System.Net.IPAddress.Parse(System.Net.Dns.GetHostEntry(IMServer).AddressList[0].ToString()), System.Convert.ToInt32(IMServerPort)));
+			socket.Connect(new System.Net.IPEndPoint(System.Net.Dns.GetHostEntry(IMServer).AddressList[0], IMServerPort));
 			
 			RaiseOnLog(this, Resources.StringTable.GetString("", 2057867702));
 		}

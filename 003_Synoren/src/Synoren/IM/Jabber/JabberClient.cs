@@ -213,8 +213,8 @@ namespace Synoren.IM.Jabber
 			socket.OnDataReceived += socketOnDataReceive;
 			socket.Connect(
 				new IPEndPoint(
-					IPAddress.Parse(Dns.GetHostEntry(ConnectServer).AddressList[0].ToString()),
-					Convert.ToInt32(IMServerPort)
+					Dns.GetHostEntry(ConnectServer).AddressList[0],
+					IMServerPort
 					)
 				);
 			RaiseOnLog(this, "正在连接到服务器...");
@@ -408,21 +408,21 @@ namespace Synoren.IM.Jabber
 
 						if (el.Attributes["from"] != null)
 						{
-							string str1 = el.Attributes["from"].InnerText;
-							if (str1.IndexOf("/") >= 0)
+							string bareJid = el.Attributes["from"].InnerText;
+							if (bareJid.IndexOf("/") >= 0)
 							{
-								str1 = str1.Substring(0, str1.IndexOf("/"));
+								bareJid = bareJid.Substring(0, bareJid.IndexOf("/"));
 							}
 							if (el.Attributes["type"] != null && el.Attributes["type"].InnerText == "subscribe")
 							{
-								bool flag = false;
+								bool accept = false;
 								if (OnBuddyAddYouRequest == null)
 								{
 									return;
 								}
-								OnBuddyAddYouRequest(this, str1, ref flag);
-								string jid = SecurityElement.Escape(str1);
-								if (!flag)
+								OnBuddyAddYouRequest(this, bareJid, ref accept);
+								string jid = SecurityElement.Escape(bareJid);
+								if (!accept)
 								{
 									socket.Send("<presence xmlns='jabber:client' to='" + jid +
 													  "' type='unsubscribed' />");
@@ -433,11 +433,11 @@ namespace Synoren.IM.Jabber
 								socket.Send("<presence xmlns='jabber:client' to='" + jid + @"' type='subscribe' />");
 								return;
 							}
-							if (!BuddyList.ContainsKey(str1))
+							if (!BuddyList.ContainsKey(bareJid))
 							{
 								return;
 							}
-							JabberBuddy jbuddy = (JabberBuddy)BuddyList[str1];
+							JabberBuddy jbuddy = (JabberBuddy)BuddyList[bareJid];
 							JabberStatus stat = jbuddy.Status;
 							string text = jbuddy.StatusMessage;
 							if (el.Attributes["type"] != null && el.Attributes["type"].InnerText == "subscribed")
@@ -479,7 +479,7 @@ namespace Synoren.IM.Jabber
 							{
 								jbuddy.StatusMessage = text;
 								jbuddy.Status = stat;
-								RaiseOnBuddyStatusChanged(this, str1);
+								RaiseOnBuddyStatusChanged(this, bareJid);
 							}
 						}
 
@@ -567,7 +567,7 @@ namespace Synoren.IM.Jabber
 				case "success":
 					{
 						RaiseOnLog(this, "验证成功");
-						Jabber_check();
+						SendStreamHeader();
 						break;
 					}
 				case "stream:features":
@@ -599,23 +599,23 @@ namespace Synoren.IM.Jabber
 
 						if (ClientAuthMetod == JabberAuthMethod.jamXGoogleToken)
 						{
-							string str5 = "";
+							string authPayload = "";
 							try
 							{
-								str5 = imService.JabberAuthString(LicenseUser, LicensePassword, JabberAuthMethodAsCaption(ClientAuthMetod), Account, Password,
+								authPayload = imService.JabberAuthString(LicenseUser, LicensePassword, JabberAuthMethodAsCaption(ClientAuthMetod), Account, Password,
 									Server, "", "");
 							}
 							catch (Exception ex)
 							{
 								FireOnError(this, ex.Message);
 							}
-							if (str5 == "")
+							if (authPayload == "")
 							{
 								FireOnError(this, "Response is empty. Trying Plain auth...");
 								return;
 							}
 							socket.Send(@"<auth xmlns=""urn:ietf:params:xml:ns:xmpp-sasl"" mechanism=""X-GOOGLE-TOKEN"">" +
-											  str5 + "</auth>");
+											  authPayload + "</auth>");
 							return;
 						}
 						if (ClientAuthMetod == JabberAuthMethod.jamMD5)
@@ -657,7 +657,7 @@ namespace Synoren.IM.Jabber
 		protected override void socketOnConnect(object sender)
 		{
 			RaiseOnLog(this, "准备连接服务器...");
-			Jabber_check();
+			SendStreamHeader();
 		}
 
 		#endregion
@@ -686,16 +686,14 @@ namespace Synoren.IM.Jabber
 
 		#endregion
 
-		#region Jabber_check
+		#region SendStreamHeader
 
 		/// <summary>
-		/// Jabber_check
+		/// Sends the XMPP stream header to the server.
 		/// </summary>
-		private void Jabber_check()
+		private void SendStreamHeader()
 		{
-			const string str1 = "<?xml version='1.0' encoding='UTF-8'?><stream:stream to='";
-			var str2 = str1 + SecurityElement.Escape(IMServer) + "' xmlns:stream='http://etherx.jabber.org/streams' xmlns='jabber:client'>";
-			socket.Send(str2);
+			socket.Send("<?xml version='1.0' encoding='UTF-8'?><stream:stream to='" + SecurityElement.Escape(IMServer) + "' xmlns:stream='http://etherx.jabber.org/streams' xmlns='jabber:client'>");
 		}
 
 		#endregion

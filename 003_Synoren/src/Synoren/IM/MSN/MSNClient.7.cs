@@ -13,7 +13,7 @@ namespace Synoren.IM.MSN
 {
     public partial class MSNClient : IMBase
     {
-        private void DeleteBuddy2(string email)
+        private void DeleteContact(string email)
         {
             char sp = '@';
             string[] emailParts = email.Split(sp);

@@ -420,7 +420,7 @@ namespace Synoren.IM.MSN
         {
             if (Logined)
             {
-                this.DeleteBuddy2(Email);
+                this.DeleteContact(Email);
             }
         }
 
@@ -428,7 +428,7 @@ namespace Synoren.IM.MSN
         {
             if (Logined)
             {
-                this.RequestAddressBook(Email);
+                this.AddContact(Email);
             }
         }
 

@@ -58,7 +58,7 @@ namespace Synoren.IM.MSN
 			}
 		}
 
-		private void RequestAddressBook(string Username)
+		private void AddContact(string Username)
 		{
 			string Msg;
 			System.Xml.XmlDocument response;
