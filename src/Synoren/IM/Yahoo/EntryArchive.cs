@@ -15,11 +15,11 @@ namespace Synoren.IM.Yahoo
 
 		public int PayloadLength;
 
-		public int Flags;
+		public int Service;
 
-		public int Timestamp;
+		public int Status;
 
-		public int Revision;
+		public int SessionId;
 	    public System.Collections.ArrayList Entries = new System.Collections.ArrayList();
 
         public EntryArchive() {
@@ -70,11 +70,11 @@ namespace Synoren.IM.Yahoo
 			pkt.Write(tmpdata, 0, 2);
 			tmpbuf = ProtocolUtilities.IntToBytes((int)pktdata.Length, 4);
 			pkt.Write(tmpbuf, 0, 4);
-			tmpdata = ProtocolUtilities.IntToBytes(Flags, 2);
+			tmpdata = ProtocolUtilities.IntToBytes(Service, 2);
 			pkt.Write(tmpdata, 0, 2);
-			tmpbuf = ProtocolUtilities.IntToBytes(Timestamp, 4);
+			tmpbuf = ProtocolUtilities.IntToBytes(Status, 4);
 			pkt.Write(tmpbuf, 0, 4);
-			tmpbuf = ProtocolUtilities.IntToBytes(Revision, 4);
+			tmpbuf = ProtocolUtilities.IntToBytes(SessionId, 4);
 			pkt.Write(tmpbuf, 0, 4);
 
 			//end header
@@ -103,16 +103,16 @@ namespace Synoren.IM.Yahoo
 					Array.Reverse(tmpbuf);
                     PayloadLength = BitConverter.ToInt32(tmpbuf,0) & 0x0000FFFF;
                     ins.Read(buf, 0, 2); Array.Reverse(buf);
-                    Flags = BitConverter.ToInt16(buf,0);
+                    Service = BitConverter.ToInt16(buf,0);
                     ins.Read(tmpbuf, 0, 4); Array.Reverse(tmpbuf);
-                    Timestamp = BitConverter.ToInt32(tmpbuf,0);
+                    Status = BitConverter.ToInt32(tmpbuf,0);
 		            ins.Read(tmpbuf, 0, 4); Array.Reverse(tmpbuf);
-                    Revision = BitConverter.ToInt32(tmpbuf,0);
+                    SessionId = BitConverter.ToInt32(tmpbuf,0);
                     byte[] pkt = new byte[PayloadLength];
                     if(ins.Length - ins.Position >= PayloadLength) 
 					{
                         ins.Read(pkt, 0, PayloadLength);
-		                yhh_unpkt(pkt, Entries);
+		                UnpackEntries(pkt, Entries);
                         return true;
                     } 
 					else 
@@ -131,26 +131,26 @@ namespace Synoren.IM.Yahoo
             }
 	    }
 	    
-	    private void yhh_unpkt(byte[] pkt, System.Collections.ArrayList nicklist) 
+	    private void UnpackEntries(byte[] pkt, System.Collections.ArrayList entries) 
 		{
 			bool have_key = false;
-			YahooPacket nl = null;
+			YahooPacket entry = null;
 			int ind = 0;
 			MemoryStream tmp = new MemoryStream();
 			while(ind < (pkt.Length-1))
 			{
-			    if((byte) pkt.GetValue(ind) == 0xc0 && (byte) pkt.GetValue(ind + 1) == 0x80) 
+			    if(pkt[ind] == 0xc0 && pkt[ind + 1] == 0x80) 
 				{
 					if(have_key) 
 					{
-						nl.Payload = tmp.ToArray();
-		                nicklist.Add(nl);
+						entry.Payload = tmp.ToArray();
+		                entries.Add(entry);
 						have_key=false;
 					}
 					else
 					{
-						nl = new YahooPacket();
-						nl.Label = Encoding.Default.GetString(tmp.ToArray(), 0, tmp.ToArray().Length);
+						entry = new YahooPacket();
+						entry.Label = Encoding.Default.GetString(tmp.ToArray(), 0, tmp.ToArray().Length);
 						have_key=true;
 					}
 					tmp = new MemoryStream();

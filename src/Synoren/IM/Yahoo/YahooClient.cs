@@ -100,9 +100,9 @@ namespace Synoren.IM.Yahoo
 				return;
 
 			EntryArchive frame = new EntryArchive();
-			frame.Flags = 75;
-			frame.Timestamp = 22;
-			frame.Revision = sessionID;
+			frame.Service = 75;
+			frame.Status = 22;
+			frame.SessionId = sessionID;
 
 			YahooPacket pair1 = new YahooPacket();
 			pair1.Label = Resources.StringTable.Decrypt("gdfdidmd", 409351426);
@@ -140,9 +140,9 @@ namespace Synoren.IM.Yahoo
 			if ( ! Logined )
 				return;
 			EntryArchive frame= new EntryArchive();
-			frame.Flags=18;
-			frame.Revision=sessionID;
-			frame.Timestamp=Status;
+			frame.Service=18;
+			frame.SessionId=sessionID;
+			frame.Status=Status;
 			socket.Send(frame.ToBytes());
 		}
 
@@ -150,9 +150,9 @@ namespace Synoren.IM.Yahoo
 			if ( ! Logined ) 
 				return;
 			EntryArchive frame= new EntryArchive();
-			frame.Flags=132;
-			frame.Revision=sessionID;
-			frame.Timestamp=Status;
+			frame.Service=132;
+			frame.SessionId=sessionID;
+			frame.Status=Status;
 
 			YahooPacket pair1 = new YahooPacket();
             pair1.Label = Resources.StringTable.Decrypt("iceh", 1744139255);
@@ -177,9 +177,9 @@ namespace Synoren.IM.Yahoo
 			if ( ! Logined )
 				return;
 			EntryArchive frame= new EntryArchive();
-			frame.Flags=131;
-			frame.Revision=sessionID;
-			frame.Timestamp=Status;
+			frame.Service=131;
+			frame.SessionId=sessionID;
+			frame.Status=Status;
 
 			YahooPacket pair1 = new YahooPacket();
             pair1.Label = Resources.StringTable.Decrypt("pegepene", 1108100638);
@@ -251,12 +251,12 @@ namespace Synoren.IM.Yahoo
 				return;
 
 			EntryArchive Frame=new EntryArchive();
-			Frame.Revision=sessionID;
+			Frame.SessionId=sessionID;
 			YahooPacket pair = null;
 			if (status == 12)
 			{
-				Frame.Flags=197;
-				Frame.Timestamp=0;
+				Frame.Service=197;
+				Frame.Status=0;
 				pair = new YahooPacket();
 				pair.Label=Resources.StringTable.Decrypt("kobmjoim", 1114685881);
 				pair.Payload=System.Text.Encoding.Default.GetBytes(Resources.StringTable.Decrypt("ecoc", 1493577202));
@@ -267,8 +267,8 @@ namespace Synoren.IM.Yahoo
 			{
 				if (Status == 12)
 				{
-					Frame.Flags=197;
-					Frame.Timestamp=0;
+					Frame.Service=197;
+					Frame.Status=0;
 					pair = new YahooPacket();
 					pair.Label=Resources.StringTable.Decrypt("peeloell", 739095582);
 					pair.Payload=System.Text.Encoding.Default.GetBytes(Resources.StringTable.Decrypt("oaca", 2109080029));
@@ -276,8 +276,8 @@ namespace Synoren.IM.Yahoo
 					socket.Send(Frame.ToBytes());
 					Frame.Entries.Clear();
 				}
-				Frame.Flags=198;
-				Frame.Timestamp=0;
+				Frame.Service=198;
+				Frame.Status=0;
 
 				pair = new YahooPacket();
 				pair.Label=Resources.StringTable.Decrypt("bhglngnl", 735491648);
@@ -322,17 +322,17 @@ namespace Synoren.IM.Yahoo
 				return;
 			}
 			EntryArchive Frame = new EntryArchive();
-			Frame.Flags = 6;
-			Frame.Revision = sessionID;
+			Frame.Service = 6;
+			Frame.SessionId = sessionID;
 
 			if (BuddyList.ContainsKey(buddy))
 			{
 				YahooBuddy yb = (YahooBuddy) BuddyList[buddy];
-				Frame.Timestamp = yb.Status;
+				Frame.Status = yb.Status;
 			}
 			else
 			{
-				Frame.Timestamp = 1515563606;
+				Frame.Status = 1515563606;
 			}
 		
 			YahooPacket pair2 = new YahooPacket();
@@ -425,9 +425,9 @@ namespace Synoren.IM.Yahoo
 		#region socket events
 		protected override void socketOnConnect(object sender) {
 			EntryArchive frame = new EntryArchive();
-			frame.Flags = 76;
-			frame.Timestamp = Status;
-			frame.Revision = sessionID;
+			frame.Service = 76;
+			frame.Status = Status;
+			frame.SessionId = sessionID;
 			socket.Send(frame.ToBytes());
 			RaiseOnLog(this, Resources.StringTable.Decrypt("enmnaodokokoonbpinipioppmigajnnainebcnlbenccmmjcnladgmhdamodphfemhmejhdf", 39246974));
 		}
@@ -454,7 +454,7 @@ namespace Synoren.IM.Yahoo
 	                receiveStream = new MemoryStream();
 				}
 
-				switch (fr.Flags)
+				switch (fr.Service)
 				{
 					case 1:
 					case 2:
@@ -624,9 +624,9 @@ namespace Synoren.IM.Yahoo
 				}
 				RaiseBuddyAddYouRequest(this, userAdd, msg, ref acceptRequest);
 				Frame = new EntryArchive();
-				Frame.Flags = 214;
-				Frame.Timestamp = Status;
-				Frame.Revision = sessionID;
+				Frame.Service = 214;
+				Frame.Status = Status;
+				Frame.SessionId = sessionID;
 
 				pair = new YahooPacket();
 				pair.Label = Resources.StringTable.Decrypt("dgmg", 822438962);
@@ -652,9 +652,9 @@ namespace Synoren.IM.Yahoo
 
 			RaiseBuddyAddYouRequest(this, userAdd, msg, ref acceptRequest);
 			Frame = new EntryArchive();
-			Frame.Flags = 214;
-			Frame.Timestamp = Status;
-			Frame.Revision = sessionID;
+			Frame.Service = 214;
+			Frame.Status = Status;
+			Frame.SessionId = sessionID;
 
 			pair = new YahooPacket();
 			pair.Label = Resources.StringTable.Decrypt("jfkj", 211524136);
@@ -683,9 +683,9 @@ namespace Synoren.IM.Yahoo
 
 			// add the requesting user back
 			Frame = new EntryArchive();
-			Frame.Flags = 131;
-			Frame.Revision = sessionID;
-			Frame.Timestamp = Status;
+			Frame.Service = 131;
+			Frame.SessionId = sessionID;
+			Frame.Status = Status;
 
 			pair = new YahooPacket();
 			pair.Label = Resources.StringTable.Decrypt("hkadhkhd", 2035232886);
@@ -765,7 +765,7 @@ namespace Synoren.IM.Yahoo
 		private void ReceiveMessage(EntryArchive fr)
 		{
 			// offline messages are not delivered
-			if (fr.Timestamp == 5)
+			if (fr.Status == 5)
 			{
 				return;
 			}
@@ -795,7 +795,7 @@ namespace Synoren.IM.Yahoo
 		
 		private void ReceiveStatus(EntryArchive fr)
 		{
-			if (fr.Flags == 2)
+			if (fr.Service == 2)
 			{
 				foreach (YahooPacket p in fr.Entries)
 				{
@@ -922,8 +922,8 @@ namespace Synoren.IM.Yahoo
 		private void SendAuthRequest()
 		{
 			EntryArchive frame = new EntryArchive();
-			frame.Flags = 87;
-			frame.Timestamp = Status;
+			frame.Service = 87;
+			frame.Status = Status;
 
 			YahooPacket pair = new YahooPacket();
 			pair.Label = Resources.StringTable.Decrypt("ckjn", 1843255665);
@@ -964,9 +964,9 @@ namespace Synoren.IM.Yahoo
 			RaiseOnLog(this, Resources.StringTable.Decrypt("onbcpajclaadmpgdgpndmpeepplebpcflojfloagcohgnnognofhpnmhcodionkinibjlmijkmpjhmgkannkdneljmllmmcmdijmaiannhhn", 810033565));
 
 			EntryArchive frame = new EntryArchive();
-			frame.Flags = 84;
-			frame.Timestamp = Status;
-			frame.Revision = sessionID;
+			frame.Service = 84;
+			frame.Status = Status;
+			frame.SessionId = sessionID;
 
 			string challengeString = System.Text.Encoding.Default.GetString(fr.GetEntryData(Resources.StringTable.Decrypt("naipfapp", 1072101332)), 0, fr.GetEntryData(Resources.StringTable.Decrypt("hfkmpebn", 1625868830)).Length);
 			try
