@@ -98,7 +98,7 @@ namespace Synoren.IM.Skype
 				return;
 			}
 
-			string str = "{" +
+			string json = "{" +
 				"    \"ack\": " + m_Ack + "," +
 				"    \"ssid\": \"" + ssid + "\"," +
 				"    \"messages\": [" +
@@ -125,7 +125,7 @@ namespace Synoren.IM.Skype
 				"    ]" +
 					"}";
 
-			asyncSend("add_buddy", "forward_to_server", str);
+			asyncSend("add_buddy", "forward_to_server", json);
 		}
 
 		/// <summary>
@@ -139,7 +139,7 @@ namespace Synoren.IM.Skype
 				return;
 			}
 
-			string str = "{" +
+			string json = "{" +
 			"    \"ack\": " + m_Ack + "," +
 			"    \"ssid\": \"" + ssid + "\"," +
 			"    \"messages\": [" +
@@ -166,7 +166,7 @@ namespace Synoren.IM.Skype
 			"    ]" +
 				"}";
 
-			asyncSend("del_buddy", "forward_to_server", str);
+			asyncSend("del_buddy", "forward_to_server", json);
 
 			RaiseOnDeleteBuddy(this, buddy);
 			BuddyList.Remove(buddy);
@@ -178,7 +178,7 @@ namespace Synoren.IM.Skype
 		/// <param name="buddy">Buddy</param>
 		private void SendTyping(string buddy)
 		{
-			string str = "{" +
+			string json = "{" +
 			"    \"ack\": " + m_Ack++ + "," +
 			"    \"ssid\": \"" + ssid + "\"," +
 			"    \"messages\": [" +
@@ -205,7 +205,7 @@ namespace Synoren.IM.Skype
 			"    ]" +
 		"}";
 
-			asyncSend("im_typing", "forward_to_server", str);
+			asyncSend("im_typing", "forward_to_server", json);
 		}
 
 		private int x_id = 1;
@@ -220,7 +220,7 @@ namespace Synoren.IM.Skype
 			byte[] m = System.Text.Encoding.UTF8.GetBytes(Global.MessageCheckRegister(message));
 			string message_str = System.Text.Encoding.UTF8.GetString(m);
 
-			string str = "{" +
+			string json = "{" +
 			"    \"ack\": " + m_Ack++ + "," +
 			"    \"ssid\": \"" + ssid + "\"," +
 			"    \"messages\": [" +
@@ -248,7 +248,7 @@ namespace Synoren.IM.Skype
 				"    ]" +
 				"}";
 
-			asyncSend("send_im", "forward_to_server", str);
+			asyncSend("send_im", "forward_to_server", json);
 		}
 
 		public static SkypeStatus Str2SkypeStatus(string str)
