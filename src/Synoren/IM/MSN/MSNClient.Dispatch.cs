@@ -224,19 +224,13 @@ namespace Synoren.IM.MSN
         private void SendChallengeAnswer(MsnCommandMessage packet)
         {
             string challengeInfo = imService.CreateChallengeResponse(LicenseUser, LicensePassword, Resources.StringTable._d574bb1a8f3e9cbc("", 1093801252), Resources.StringTable._d574bb1a8f3e9cbc("", 2020812405), (string)packet.Parameters[1]);
-            object[] objArray = new object[4];
-            objArray[0] = Resources.StringTable._d574bb1a8f3e9cbc("", 309572237);
-            objArray[1] = transactionId++;
-            objArray[2] = Resources.StringTable._d574bb1a8f3e9cbc("", 806669267);
-            objArray[3] = challengeInfo;
-            string sendSoap = string.Concat(objArray);
-            socket.Send(sendSoap);
+            socket.Send(Resources.StringTable._d574bb1a8f3e9cbc("", 309572237) + transactionId++ + Resources.StringTable._d574bb1a8f3e9cbc("", 806669267) + challengeInfo);
         }
 
         private void HandleAuthenticationReply(MsnCommandMessage packet)
         {
             string passportTicket;
-            int num;
+            int retries;
             if (packet.Parameters.Count >= 3)
             {
                 if (((string)packet.Parameters[1] == Resources.StringTable._d574bb1a8f3e9cbc("", 481329862))
@@ -245,7 +239,7 @@ namespace Synoren.IM.MSN
                     passportTicket = (string)packet.Parameters[4];
                     RaiseOnLog(this, Resources.StringTable._d574bb1a8f3e9cbc("", 589479261));
                     string[] recvSoap;
-                    num = 0;
+                    retries = 0;
                     while (true)
                     {
                         try
@@ -259,11 +253,11 @@ namespace Synoren.IM.MSN
                             {
                                 throw exception;
                             }
-                            if (num >= 5)
+                            if (retries >= 5)
                             {
                                 throw exception;
                             }
-                            num++;
+                            retries++;
                         }
                     }
                     if (recvSoap[0].IndexOf(Resources.StringTable._d574bb1a8f3e9cbc("", 1321008856)) >= 0)
@@ -271,37 +265,37 @@ namespace Synoren.IM.MSN
                         FireOnError(this, recvSoap[0]);
                         return;
                     }
-                    string str3;
-                    string str4;
-                    int num3;
-                    for (num3 = 0; num3 < recvSoap.Length; num3++)
+                    string field;
+                    string key;
+                    int i;
+                    for (i = 0; i < recvSoap.Length; i++)
                     {
-                        str3 = recvSoap[num3];
-                        int index = str3.IndexOf(Resources.StringTable._d574bb1a8f3e9cbc("", 568627296));
-                        str4 = str3.Substring(0, index);
-                        if (str4 == Resources.StringTable._d574bb1a8f3e9cbc("", 2055321852))
+                        field = recvSoap[i];
+                        int index = field.IndexOf(Resources.StringTable._d574bb1a8f3e9cbc("", 568627296));
+                        key = field.Substring(0, index);
+                        if (key == Resources.StringTable._d574bb1a8f3e9cbc("", 2055321852))
                         {
-                            socket.Send(string.Concat(new object[] { Resources.StringTable._d574bb1a8f3e9cbc("", 1768710917), this.transactionId++, Resources.StringTable._d574bb1a8f3e9cbc("", 568255928), str3.Substring(index + 1, str3.Length - index - 1), Resources.StringTable._d574bb1a8f3e9cbc("", 1136391029), authCookie, Resources.StringTable._d574bb1a8f3e9cbc("", 1461620566) }));
+                            socket.Send(string.Concat(new object[] { Resources.StringTable._d574bb1a8f3e9cbc("", 1768710917), this.transactionId++, Resources.StringTable._d574bb1a8f3e9cbc("", 568255928), field.Substring(index + 1, field.Length - index - 1), Resources.StringTable._d574bb1a8f3e9cbc("", 1136391029), authCookie, Resources.StringTable._d574bb1a8f3e9cbc("", 1461620566) }));
                         }
-                        else if (str4 == Resources.StringTable._d574bb1a8f3e9cbc("", 1985790609))
+                        else if (key == Resources.StringTable._d574bb1a8f3e9cbc("", 1985790609))
                         {
-                            loginTicket = str3.Substring(index + 1, str3.Length - index - 1);
+                            loginTicket = field.Substring(index + 1, field.Length - index - 1);
                         }
-                        else if (str4 == Resources.StringTable._d574bb1a8f3e9cbc("", 1054734556))
+                        else if (key == Resources.StringTable._d574bb1a8f3e9cbc("", 1054734556))
                         {
-                            displayName2 = str3.Substring(index + 1, str3.Length - index - 1);
+                            displayName2 = field.Substring(index + 1, field.Length - index - 1);
                         }
-                        else if (str4 == Resources.StringTable._d574bb1a8f3e9cbc("", 409811557))
+                        else if (key == Resources.StringTable._d574bb1a8f3e9cbc("", 409811557))
                         {
-                            contactsUrl = str3.Substring(index + 1, str3.Length - index - 1);
+                            contactsUrl = field.Substring(index + 1, field.Length - index - 1);
                         }
-                        else if (str4 == Resources.StringTable._d574bb1a8f3e9cbc("", 538416726))
+                        else if (key == Resources.StringTable._d574bb1a8f3e9cbc("", 538416726))
                         {
-                            AuthTicket = str3.Substring(index + 1, str3.Length - index - 1);
+                            AuthTicket = field.Substring(index + 1, field.Length - index - 1);
                         }
-                        else if (str4 == "StorageToken")
+                        else if (key == "StorageToken")
                         {
-                            storageToken = str3.Substring(index + 1, str3.Length - index - 1);
+                            storageToken = field.Substring(index + 1, field.Length - index - 1);
                         }
                     }
                     RaiseOnLog(this, Resources.StringTable._d574bb1a8f3e9cbc("", 2098750109));
