@@ -29,9 +29,9 @@ namespace Synoren.IM.MSN
                 XmlNamespaceManager ns = new XmlNamespaceManager(addressbook_response.NameTable);
                 ns.AddNamespace("ab", "http://www.msn.com/webservices/AddressBook");
 
-                XmlNodeList l1 = addressbook_response.SelectNodes(Resources.StringTable._d574bb1a8f3e9cbc("", 1451175585), ns);
+                XmlNodeList contactNodes = addressbook_response.SelectNodes(Resources.StringTable._d574bb1a8f3e9cbc("", 1451175585), ns);
 
-                foreach (XmlNode con in l1)
+                foreach (XmlNode con in contactNodes)
                 {
                     XmlNode con_ann = con.SelectSingleNode(Resources.StringTable._d574bb1a8f3e9cbc("", 2024750058), ns);
                     XmlNodeList emails = con.SelectNodes(Resources.StringTable._d574bb1a8f3e9cbc("", 218201861), ns);
