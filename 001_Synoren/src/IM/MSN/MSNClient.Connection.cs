@@ -145,17 +145,17 @@ namespace Synoren.IM.MSN{
 		/// trimmed string, are what go into the message pool for framing.
 		/// </summary>
 		protected override void socketOnDataReceive(object sender, byte[] socketBuffer,int socketBufferSize) {
-			string str=System.Text.Encoding.UTF8.GetString(socketBuffer,0,socketBufferSize);
-			str=str.Trim(new char[]{'\0'});
-			if(pendingData!="")str+=pendingData;
+			string text=System.Text.Encoding.UTF8.GetString(socketBuffer,0,socketBufferSize);
+			text=text.Trim(new char[]{'\0'});
+			if(pendingData!="")text+=pendingData;
 			// A command name takes three characters, so a shorter chunk cannot be classified and
 			// is dropped.
-			if(str.Length<3)return;
-			string strCmd=str.Substring(0,3);
+			if(text.Length<3)return;
+			string command=text.Substring(0,3);
 			// Error and response codes are raised as errors only when the chunk carries no MIME
 			// body. Chunks with a body go on to normal framing.
-			if(commandValidator.CmdIsRSPOrERR(strCmd) && str.IndexOf("MIME-Version")<0){
-				FireOnError(this,str);
+			if(commandValidator.CmdIsRSPOrERR(command) && text.IndexOf("MIME-Version")<0){
+				FireOnError(this,text);
 				return;
 			}
 			// The pool keeps partial data between calls, so a message split across reads is only
@@ -166,9 +166,9 @@ namespace Synoren.IM.MSN{
 			// One read may hold several complete messages, so drain them all before returning.
 			while(messagePool.MessageAvailable){
 				byte[] nsMsgBytes=messagePool.GetNextMessageData();
-				NSMessage _nsMessageProcessor=new NSMessage();
-				_nsMessageProcessor.ParseBytes(nsMsgBytes);
-				DispatchMessage(_nsMessageProcessor);
+				NSMessage message=new NSMessage();
+				message.ParseBytes(nsMsgBytes);
+				DispatchMessage(message);
 			}
 		}
 
